@@ -1,4 +1,4 @@
-using System; using System.Windows; using System.Windows.Controls; using System.Windows.Input; using System.Windows.Media; using System.Windows.Media.Imaging; using System.Windows.Shapes; using App.NativeInterop; namespace App.Onboarding{
+using System; using System.Windows; using System.Windows.Controls; using System.Windows.Input; using System.Windows.Media; using System.Windows.Media.Imaging; using System.Windows.Shapes; using App.NativeInterop;using Localization=App.NativeInterop.Localization; namespace App.Onboarding{
 	/// <summary>First-run three-step diagram.</summary>
 	sealed class OnboardingWindow : ThemedDialog{
 		/// <summary>

@@ -169,7 +169,7 @@ namespace App.NativeInterop
 
         public static string FormatFileSize(long bytes)
         {
-            CultureInfo ci = Localization.Culture();
+            CultureInfo ci = Localization.Culture;
             // Units are binary: 1048576 is 1024 × 1024.
             double mb = bytes / 1048576.0;
             // For example, 1536 MB shows "1.5 GB", 150.4 MB shows "150 MB" and 1.5 MB shows "1.5

@@ -363,11 +363,10 @@ public BackgroundPicker(BitmapSource bmp,Action<BitmapSource> save):base(Localiz
         hex.GotKeyboardFocus+=(s,e)=>hex.SelectAll();
 
         var style=new StackPanel{Orientation=System.Windows.Controls.Orientation.Horizontal,Margin=new Thickness(0,16,0,0)};
-        // The range 0..0.5 allows padding of up to 12.5% of the long side on each edge.
-        padS=new ValueSlider(0,0.5,DefPad){Width=70,Margin=new Thickness(0,0,10,0)};
-        radiusS=new ValueSlider(0,1,DefRadius){Width=70,Margin=new Thickness(0,0,10,0)};
-        shadowS=new ValueSlider(0,1,DefShadow){Width=70,Margin=new Thickness(0,0,10,0)};
-        format=new SegmentedSelector{Labels=FormatLabels};
+        padS=new ValueSlider(70,DefPad,theme){Margin=new Thickness(0,0,10,0)};
+        radiusS=new ValueSlider(70,DefRadius,theme){Margin=new Thickness(0,0,10,0)};
+        shadowS=new ValueSlider(70,DefShadow,theme){Margin=new Thickness(0,0,10,0)};
+        format=new SegmentedSelector(FormatLabels,0,theme);
         padS.AddValueChangedHandler(v=>Refresh());
         radiusS.AddValueChangedHandler(v=>Refresh());
         shadowS.AddValueChangedHandler(v=>Refresh());

@@ -111,10 +111,10 @@ internal static class Shell {
 
         // Creates the ring's native handle up front without showing it.
         ring = new RadialMenuWindow(); new WindowInteropHelper(ring).EnsureHandle();
-        ring.AddPickedHandler((plan, target, instant, sx, sy) => OnPicked(plan, target, instant, sx, sy));
+        ring.Picked += (plan, target, instant, sx, sy) => OnPicked(plan, target, instant, sx, sy);
         // Hook callbacks are queued onto the UI dispatcher rather than run where the hook calls
-        // them. Both handlers fire on every mouse-up.
-        hooks = new InputHookMonitor(); hooks.AddLeftUpHandler((x, y) => ui.BeginInvoke(new Action(() => OnTrigger(x, y))));
+        // them. The trigger fires on Shift during a drag, LeftUp when a drag ends.
+        hooks = new InputHookMonitor(); hooks.AddTriggerHandler((x, y) => ui.BeginInvoke(new Action(() => OnTrigger(x, y))));
         hooks.AddLeftUpHandler(() => ui.BeginInvoke(new Action(() => ring.StartHideTimer())));
 
         tray = new Forms.NotifyIcon { Icon = CreateTrayIcon(), Visible = true };
@@ -132,15 +132,15 @@ internal static class Shell {
         return 0;
     }
 
-    // A mouse button came up: while the ring is open this switches its page, during a drag it opens the ring.
+    // Shift was tapped during a drag: while the ring is open this switches its page, otherwise it opens the ring.
     static void OnTrigger(int x, int y) {
         string capture = NativeMethods.GetCaptureWindowClass();
-        Logger.WriteLog("trigger at " + x + "," + y + " capture=" + capture + (ring.IsOpen() ? " -> switch" : ""));
-        // The open-ring check comes before the capture check, so a mouse-up while the ring is
+        Logger.WriteLog("trigger at " + x + "," + y + " capture=" + capture + (ring.IsOpen ? " -> switch" : ""));
+        // The open-ring check comes before the capture check, so Shift while the ring is
         // showing always switches its page, whoever holds capture.
-        if (ring.IsOpen()) { ring.ToggleToolsMode(); return; }
+        if (ring.IsOpen) { ring.ToggleToolsMode(); return; }
         // The ring opens only while mouse capture belongs to a window of this class, as during an
-        // OLE drag-and-drop. Any other mouse-up with the ring closed does nothing.
+        // OLE drag-and-drop. Any other trigger with the ring closed does nothing.
         if (capture == "CLIPBRDWNDCLASS") ring.ShowAt(x, y);
     }
 

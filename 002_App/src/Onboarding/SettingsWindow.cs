@@ -8,6 +8,7 @@ using System.Windows.Media;
 using System.Windows.Media.Effects;
 using System.Windows.Shapes;
 using App.NativeInterop;
+using Localization = App.NativeInterop.Localization;
 
 namespace App.Onboarding
 {
