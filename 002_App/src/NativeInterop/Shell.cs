@@ -66,7 +66,7 @@ internal static class Shell {
         // process exits.
         if (t.Length >= 1 && t[0] == "--sound") { SoundPlayer.LoadSettings(); for (int i = 0; i < 40; i++) { SoundPlayer.PlayTick(); Thread.Sleep(12); } SoundPlayer.PlayFlip(); Thread.Sleep(2600); return 0; }
         if (t.Length >= 3 && t[0] == "--test-running") {
-            File.WriteAllLines(Path.Combine(Logger.Dir, "test.txt"), new[] { Path.GetFullPath(t[1]), t[2].ToUpperInvariant() });
+            File.WriteAllLines(Path.Combine(Logger.Dir, "test.txt"), new[] { Path.GetFullPath(t[1]) + "|" + t[2].ToUpperInvariant() });
             // Exit code 3 means no running instance was started with --testhook to pick the
             // request up.
             if (EventWaitHandle.TryOpenExisting("ShiftConvert.Test", out var be)) { be.Set(); be.Dispose(); return 0; }

@@ -49,16 +49,16 @@ namespace App.NativeInterop
             if(dark)return new ThemePalette
             {
                 Dark=true,Text=B("#FFFFFF"),Muted=B("#969EA6"),Soft=B("#14FFFFFF"),Surface=B("#1A1D21"),
-                Glass=B("#30343A"),Stroke=B("#24FFFFFF"),Accent=B("#0171E3"),OnAccent=B("#FFFFFF"),
+                Glass=B("#B82A2E34"),Stroke=B("#24FFFFFF"),Accent=B("#0171E3"),OnAccent=B("#FFFFFF"),
                 Green=B("#2FD573"),Red=B("#FF453A"),Paper=B("#2A2E34"),Fold=B("#3C4148"),
-                Shadow=Colors.Black,DividerOpaque=Color.FromRgb(0x2E,0x32,0x38),ShadowOpacity=0.45,GlassOpacity=0.92
+                Shadow=Colors.Black,DividerOpaque=Color.FromRgb(0x2E,0x32,0x38),ShadowOpacity=0.45,GlassOpacity=0.78
             };
             return new ThemePalette
             {
                 Dark=false,Text=B("#16181D"),Muted=B("#6B737C"),Soft=B("#0F000000"),Surface=B("#FFFFFF"),
-                Glass=B("#F3F4F6"),Stroke=B(string.IsNullOrEmpty(LightStroke)?"#1F000000":LightStroke),Accent=B("#0171E3"),OnAccent=B("#FFFFFF"),
+                Glass=B("#C8FFFFFF"),Stroke=B(string.IsNullOrEmpty(LightStroke)?"#1F000000":LightStroke),Accent=B("#0171E3"),OnAccent=B("#FFFFFF"),
                 Green=B("#22B35E"),Red=B("#E5372C"),Paper=B("#FFFFFF"),Fold=B("#D5D9DF"),
-                Shadow=Color.FromRgb(0x30,0x38,0x44),DividerOpaque=Color.FromRgb(0xE4,0xE6,0xEA),ShadowOpacity=0.18,GlassOpacity=0.94
+                Shadow=Color.FromRgb(0x30,0x38,0x44),DividerOpaque=Color.FromRgb(0xE4,0xE6,0xEA),ShadowOpacity=0.18,GlassOpacity=0.82
             };
         }
 
