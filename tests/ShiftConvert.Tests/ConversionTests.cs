@@ -8,36 +8,27 @@ namespace ShiftConvert.Tests
     {
         readonly string dir = Media.NewFolder();
 
-        string Convert(string file, string target)
-        {
-            var plan = ConversionPlanner.PlanConversion(new[] { file });
-            Assert.Contains(target, plan.Targets);
-            var made = MediaConverter.ConvertFile(file, plan.Kind, target, null, out var error);
-            Assert.True(made != null, error);
-            return Assert.Single(made);
-        }
-
         [Fact]
         public void PictureBecomesWebpAndJpgBesideIt()
         {
             string png = Media.Make(dir, "photo.png", "-f lavfi -i testsrc2=s=64x48 -frames:v 1");
-            Assert.Equal(Path.Combine(dir, "photo.webp"), Convert(png, "WEBP"));
+            Assert.Equal(Path.Combine(dir, "photo.webp"), Media.Convert(png, "WEBP"));
             Assert.Equal("webp,video,64,48", Media.Probe(Path.Combine(dir, "photo.webp")));
-            Assert.Equal("mjpeg,video,64,48", Media.Probe(Convert(png, "JPG")));
+            Assert.Equal("mjpeg,video,64,48", Media.Probe(Media.Convert(png, "JPG")));
         }
 
         [Fact]
         public void SoundBecomesMp3()
         {
             string wav = Media.Make(dir, "tone.wav", "-f lavfi -i sine=frequency=440:duration=1");
-            Assert.Equal("mp3,audio", Media.Probe(Convert(wav, "MP3")));
+            Assert.Equal("mp3,audio", Media.Probe(Media.Convert(wav, "MP3")));
         }
 
         [Fact]
         public void VideoBecomesGif()
         {
             string mp4 = Media.Make(dir, "clip.mp4", "-f lavfi -i testsrc2=s=80x60:d=1 -pix_fmt yuv420p");
-            Assert.Equal("gif,video,480,360", Media.Probe(Convert(mp4, "GIF")));
+            Assert.Equal("gif,video,480,360", Media.Probe(Media.Convert(mp4, "GIF")));
         }
 
         [Fact]
@@ -45,7 +36,7 @@ namespace ShiftConvert.Tests
         {
             string png = Media.Make(dir, "photo.png", "-f lavfi -i testsrc2=s=64x48 -frames:v 1");
             File.WriteAllText(Path.Combine(dir, "photo.jpg"), "taken");
-            Assert.Equal(Path.Combine(dir, "photo 2.jpg"), Convert(png, "JPG"));
+            Assert.Equal(Path.Combine(dir, "photo 2.jpg"), Media.Convert(png, "JPG"));
             Assert.Equal("taken", File.ReadAllText(Path.Combine(dir, "photo.jpg")));
         }
 

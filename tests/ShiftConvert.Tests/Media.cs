@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using App.NativeInterop;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -37,6 +38,16 @@ namespace ShiftConvert.Tests
             string path = Path.Combine(dir, name);
             Run("ffmpeg", "-hide_banner -loglevel error -y " + args + " \"" + path + "\"");
             return path;
+        }
+
+        /// <summary>Plans the file and converts it to target as the ring's drop does; the one file made.</summary>
+        public static string Convert(string file, string target)
+        {
+            var plan = ConversionPlanner.PlanConversion(new[] { file });
+            Assert.Contains(target, plan.Targets);
+            var made = MediaConverter.ConvertFile(file, plan.Kind, target, null, out var error);
+            Assert.True(made != null, error);
+            return Assert.Single(made);
         }
 
         /// <summary>One line per stream: codec_type,codec_name[,width,height].</summary>
