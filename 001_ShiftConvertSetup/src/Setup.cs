@@ -280,9 +280,10 @@ namespace ShiftConvertSetup
             {
                 // The folder is handed to cmd through an environment variable and read with
                 // delayed expansion (!VAR!), so characters such as & or % in the path are never
-                // parsed as cmd syntax. ping -n 3 waits about two seconds, giving this process
-                // time to exit. The working directory is the temp folder so cmd itself doesn't
-                // hold the folder open.
+                // parsed as cmd syntax. cmd starts as this process exits, so a message box left
+                // open doesn't run out the wait, and ping -n 3 waits about two seconds for the exit
+                // to finish. The working directory is the temp folder so cmd itself doesn't hold the
+                // folder open.
                 var psi = new ProcessStartInfo("cmd.exe",
                     "/v:on /c ping -n 3 127.0.0.1 >nul & rmdir /s /q \"!SHIFTCONVERT_DIR!\"")
                 {
@@ -291,7 +292,7 @@ namespace ShiftConvertSetup
                     WorkingDirectory = Path.GetTempPath()
                 };
                 psi.EnvironmentVariables["SHIFTCONVERT_DIR"] = dir;
-                Process.Start(psi);
+                AppDomain.CurrentDomain.ProcessExit += delegate { Process.Start(psi); };
             }
             else
             {

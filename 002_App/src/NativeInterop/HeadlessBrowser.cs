@@ -62,7 +62,10 @@ internal sealed class HeadlessBrowser : IDisposable
             catch (IOException) { }
             System.Threading.Thread.Sleep(40);
         }
-        throw new Exception("browser did not start (launcher " + (this.launcher.HasExited ? "exit " + this.launcher.ExitCode : "running") + ")");
+        Exception failed = new Exception("browser did not start (launcher " + (this.launcher.HasExited ? "exit " + this.launcher.ExitCode : "running") + ")");
+        // Launch gets no instance to dispose, so the process and profile are released here.
+        this.Dispose();
+        throw failed;
     }
 
     /// <summary>Запускает браузер и подключается к вкладке.</summary>

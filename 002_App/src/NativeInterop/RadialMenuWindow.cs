@@ -411,7 +411,7 @@ namespace App.NativeInterop {
                 Stroke = inkToRoll, StrokeThickness = 2, StrokeStartLineCap = PenLineCap.Round, StrokeEndLineCap = PenLineCap.Round });
             labelLayer.Children.Add(cross);
 
-            readoutHost.Visibility = Visibility.Collapsed;
+            readoutHost.Visibility = Visibility.Visible;
             Canvas.SetTop(readoutHost, 92);
             readout.Background = w.Glass; readout.BorderBrush = w.Stroke; readout.BorderThickness = new Thickness(1);
             readout.Effect = new System.Windows.Media.Effects.DropShadowEffect {

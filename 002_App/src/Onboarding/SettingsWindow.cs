@@ -401,7 +401,15 @@ namespace App.Onboarding
             // The margin leaves room for the shadow drawn outside the border, with more at the
             // bottom where the 270° shadow falls.
             popup.Child = new Border { Width = 200, Margin = new Thickness(12, 12, 12, 20), Padding = new Thickness(4), CornerRadius = new CornerRadius(12), Background = theme.Dark ? theme.Paper : theme.Surface, BorderBrush = theme.Stroke, BorderThickness = new Thickness(1), Child = list, Effect = new DropShadowEffect { Color = theme.Shadow, BlurRadius = 16, ShadowDepth = 5, Direction = 270, Opacity = theme.ShadowOpacity * 0.8 } };
-            box.MouseLeftButtonUp += (sender, args) => popup.IsOpen = !popup.IsOpen;
+            // A press on the box while the list is open closes it there, so the release that
+            // follows leaves it closed.
+            var closedByHeader = false;
+            popup.AddHandler(Mouse.PreviewMouseDownOutsideCapturedElementEvent, new MouseButtonEventHandler((sender, args) => closedByHeader = box.InputHitTest(args.GetPosition(box)) != null), true);
+            box.MouseLeftButtonUp += (sender, args) =>
+            {
+                if (!closedByHeader) popup.IsOpen = !popup.IsOpen;
+                closedByHeader = false;
+            };
             return box;
         }
 
