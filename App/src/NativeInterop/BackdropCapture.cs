@@ -51,8 +51,8 @@ namespace App.NativeInterop
                 // then vertical back into buf, so the result ends in buf.
                 for(int pass=0;pass<3;pass++)
                 {
-                    Run(buf,tmp,sw,sh,r,true);
-                    Run(tmp,buf,sw,sh,r,false);
+                    BoxBlurPass(buf,tmp,sw,sh,r,true);
+                    BoxBlurPass(tmp,buf,sw,sh,r,false);
                 }
                 // Only bytes 0-2 of each pixel are blurred, so the fourth byte is forced to 255.
                 for(int i=3;i<buf.Length;i+=4)buf[i]=255;
@@ -68,7 +68,7 @@ namespace App.NativeInterop
         /// neighbours. Near the edges the window is clipped and n shrinks, so edge pixels average
         /// only the pixels that exist.
         /// </summary>
-        static void Run(byte[] src,byte[] dst,int w,int h,int r,bool horizontal)
+        static void BoxBlurPass(byte[] src,byte[] dst,int w,int h,int r,bool horizontal)
         {
             int lines=horizontal?w:h,count=horizontal?h:w;
             int elem=(horizontal?1:w)*4;

@@ -134,24 +134,24 @@ namespace App.NativeInterop
             return full.ToArray();
         }
 
-        // ffmpeg arguments that produce one image of this format; `args` is an
+        // ffmpeg arguments that produce one image of this format; `filters` is an
         // extra filter chain applied before the format's own filters
-        public static string GetFfmpegArgs(string target, string args)
+        public static string GetFfmpegArgs(string target, string filters)
         {
-            // The extra chain is joined with a comma so both run inside one -vf. For JPG, args
+            // The extra chain is joined with a comma so both run inside one -vf. For JPG, filters
             // "scale=800:-1" gives -vf "scale=800:-1,format=rgba,...".
-            string f = string.IsNullOrEmpty(args) ? "" : args + ",";
+            string prefix = string.IsNullOrEmpty(filters) ? "" : filters + ",";
             switch (target)
             {
                 case "JPG":
                     // Keep these strings matching the JPG and BMP cases in GetFormatArgs; they
                     // differ only by the prefixed chain.
-                    return "-frames:v 1 -update 1 -vf \"" + f + "format=rgba,negate,premultiply=inplace=1,negate,format=rgb24\" -q:v 2";
+                    return "-frames:v 1 -update 1 -vf \"" + prefix + "format=rgba,negate,premultiply=inplace=1,negate,format=rgb24\" -q:v 2";
                 case "BMP": // no alpha: flatten before dropping it, same rule as JPG
-                    return "-frames:v 1 -update 1 -vf \"" + f + "format=rgba,negate,premultiply=inplace=1,negate,format=bgr24\"";
+                    return "-frames:v 1 -update 1 -vf \"" + prefix + "format=rgba,negate,premultiply=inplace=1,negate,format=bgr24\"";
             }
-            // The other image formats have no -vf of their own, so args gets its own -vf.
-            return GetFormatArgs(MediaKind.Image, target) + (f.Length > 0 ? " -vf \"" + args + "\"" : "");
+            // The other image formats have no -vf of their own, so filters gets its own -vf.
+            return GetFormatArgs(MediaKind.Image, target) + (prefix.Length > 0 ? " -vf \"" + filters + "\"" : "");
         }
 
         // Russian plural: 1 -> one, 2..4 -> few, else many (11..14 always many)
@@ -226,5 +226,15 @@ namespace App.NativeInterop
             // Any target not listed here throws ArgumentException with a localized message.
             throw new ArgumentException(Localization.Translate("Неизвестный формат: ", "Unknown format: ") + target);
         }
+    }
+
+    internal sealed class ScanResult
+    {
+        public string[] Files;
+        public MediaKind Kind;
+        public string[] Targets;
+        public string SourceExt;
+        public string[] Tools;
+        public long TotalBytes;
     }
 }

@@ -47,13 +47,13 @@ internal static class MediaConverter
     }
 
     /// <summary>Превращает один файл; возвращает пути результатов или null при ошибке.</summary>
-    public static string[] ConvertFile(string input, MediaKind request, string to, Action<double>? progress, out string? error)
+    public static string[] ConvertFile(string input, MediaKind kind, string to, Action<double>? progress, out string? error)
     {
         error = null;
         try
         {
             // PDF input is split into images by PdfConverter, which chooses its own output names.
-            if (request == MediaKind.Pdf) { Logger.WriteLog("pdf render " + input + " -> " + to); return PdfConverter.ConvertPdfToImages(input, to, progress); }
+            if (kind == MediaKind.Pdf) { Logger.WriteLog("pdf render " + input + " -> " + to); return PdfConverter.ConvertPdfToImages(input, to, progress); }
             string output = BuildUniquePath(input, to);
             if (ConversionPlanner.GetNormalizedExtension(input) == "SVG")
             {
@@ -72,12 +72,12 @@ internal static class MediaConverter
                         string flattened = rasterized + ".jpg";
                         try
                         {
-                            if (!RunFfmpeg(rasterized, flattened, ConversionPlanner.GetFormatArgs(request, "JPG"), null, out error)) return null;
+                            if (!RunFfmpeg(rasterized, flattened, ConversionPlanner.GetFormatArgs(kind, "JPG"), null, out error)) return null;
                             PdfConverter.ConvertImageToPdf(flattened, output);
                         }
                         finally { try { File.Delete(flattened); } catch { } }
                     }
-                    else if (!RunFfmpeg(rasterized, output, ConversionPlanner.GetFormatArgs(request, to), null, out error)) return null;
+                    else if (!RunFfmpeg(rasterized, output, ConversionPlanner.GetFormatArgs(kind, to), null, out error)) return null;
                 }
                 finally { try { File.Delete(rasterized); } catch { } }
                 Logger.WriteLog("done " + output);
@@ -106,12 +106,12 @@ internal static class MediaConverter
                 try
                 {
                     // PDF-страница не хранит альфу: прозрачный фон PNG иначе становится чёрным
-                    if (!RunFfmpeg(input, flattened, ConversionPlanner.GetFormatArgs(request, "JPG"), progress, out error)) return null;
+                    if (!RunFfmpeg(input, flattened, ConversionPlanner.GetFormatArgs(kind, "JPG"), progress, out error)) return null;
                     PdfConverter.ConvertImageToPdf(flattened, output);
                 }
                 finally { try { File.Delete(flattened); } catch { } }
             }
-            else if (!RunFfmpeg(input, output, ConversionPlanner.GetFormatArgs(request, to), progress, out error)) return null;
+            else if (!RunFfmpeg(input, output, ConversionPlanner.GetFormatArgs(kind, to), progress, out error)) return null;
             Logger.WriteLog("done " + output);
             return new[] { output };
         }

@@ -13,11 +13,11 @@ namespace App.NativeInterop {
         public static double FormatSize = 14, ToolSize = 11, IconSize = 16, IconBold = 0.35;
 
         // Preview hook: drives the mode and geometry directly, no hover plumbing.
-        public void OpenPlan(ScanResult t, int Cx, int Cy, bool m, int hot) {
+        public void OpenPlan(ScanResult plan, int x, int y, bool tools, int hot) {
             // ShowAt does nothing if already shown. The arm timer is stopped so the preview isn't
             // hidden after 700 ms.
-            ShowAt(Cx, Cy); armTimer.Stop();
-            toolsMode = m; BuildRing(t, ThemePalette.CurrentTheme());
+            ShowAt(x, y); armTimer.Stop();
+            toolsMode = tools; BuildRing(plan, ThemePalette.CurrentTheme());
             state = MenuState.Open;
             // Sets the lit slot without a tick sound.
             quiet = true; SetHover(hot, false); quiet = false;
@@ -28,14 +28,13 @@ namespace App.NativeInterop {
         /// margin around the window.
         /// </summary>
         const double R_OUT = 132, R_IN = 52, HUB = 34, GAP = 12, P = 8, W = 480, H = 520, CX = 240, CY = 276, BP = 40;
-        const int GWL_EXSTYLE = -20, WS_EX_NOACTIVATE = 0x08000000, WS_EX_TOOLWINDOW = 0x80;
 
         /// <summary>
         /// Each StartHideTimer call gets its own one-shot timer. Extra hides are harmless because
         /// HideMenu returns early when Hidden.
         /// </summary>
         sealed class HideTimerState { public System.Windows.Threading.DispatcherTimer timer; public RadialMenuWindow owner;
-            public void OnTick(object w, System.EventArgs x) { timer.Stop(); owner.HideMenu(); }
+            public void OnTick(object sender, System.EventArgs e) { timer.Stop(); owner.HideMenu(); }
         }
         enum MenuState { Hidden, Armed, Open, Notice }
         MenuState state = MenuState.Hidden;
@@ -87,15 +86,15 @@ namespace App.NativeInterop {
             readoutHost.Children.Add(readout);
             Canvas.SetTop(readoutHost, 92);
 
-            hintText = new BaselineTextBlock { FontSize = GAP, FontWeight = System.Windows.FontWeights.SemiBold, VerticalAlignment = VerticalAlignment.Center };
+            hintText = new BaselineTextBlock { FontSize = 12, FontWeight = System.Windows.FontWeights.SemiBold, VerticalAlignment = VerticalAlignment.Center };
             hintLogo = WidgetFactory.CreateLogo(System.Windows.Media.Brushes.White, 11);
-            hintSep = new System.Windows.Controls.Border { Width = 1, Height = GAP, Margin = new Thickness(10, 0, 10, 0), VerticalAlignment = VerticalAlignment.Center };
+            hintSep = new System.Windows.Controls.Border { Width = 1, Height = 12, Margin = new Thickness(10, 0, 10, 0), VerticalAlignment = VerticalAlignment.Center };
             var hintContent = new System.Windows.Controls.StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
             hintContent.Children.Add(hintLogo);
             hintContent.Children.Add(hintSep);
             hintContent.Children.Add(hintText);
             hint = new System.Windows.Controls.Border { Height = 28, CornerRadius = new System.Windows.CornerRadius(14),
-                Padding = new System.Windows.Thickness(GAP, 0, GAP, 0), HorizontalAlignment = System.Windows.HorizontalAlignment.Center,
+                Padding = new System.Windows.Thickness(12, 0, 12, 0), HorizontalAlignment = System.Windows.HorizontalAlignment.Center,
                 Child = hintContent };
             hintHost = new System.Windows.Controls.Grid { Width = W };
             hintHost.Children.Add(hint);
@@ -109,8 +108,8 @@ namespace App.NativeInterop {
             content.Children.Add(hintHost);
 
             blur = new System.Windows.Controls.Image { Width = W + BP * 2, Height = H + BP * 2, Stretch = Stretch.Fill };
-            // -40 equals -BP, matching the capture rectangle.
-            Canvas.SetLeft(blur, -40); Canvas.SetTop(blur, -40);
+            // -BP matches the capture rectangle.
+            Canvas.SetLeft(blur, -BP); Canvas.SetTop(blur, -BP);
 
             stage.Children.Add(blur);
             stage.Children.Add(content);
@@ -118,7 +117,7 @@ namespace App.NativeInterop {
             Content = root;
 
             armTimer = new System.Windows.Threading.DispatcherTimer { Interval = System.TimeSpan.FromMilliseconds(700) };
-            armTimer.Tick += new System.EventHandler(this.OnArmTimerTick);
+            armTimer.Tick += OnArmTimerTick;
 
             DragEnter += OnDragEnter; DragOver += OnDragOver; DragLeave += OnDragLeave; Drop += OnDrop;
         }
@@ -128,7 +127,7 @@ namespace App.NativeInterop {
             var h = new System.Windows.Interop.WindowInteropHelper(this).Handle;
             // No activation keeps focus with the drag source, and the tool-window style keeps the
             // ring out of Alt+Tab.
-            NativeMethods.SetWindowLong(h, GWL_EXSTYLE, NativeMethods.GetWindowLong(h, GWL_EXSTYLE) | WS_EX_NOACTIVATE | WS_EX_TOOLWINDOW);
+            NativeMethods.SetWindowLong(h, NativeMethods.GWL_EXSTYLE, NativeMethods.GetWindowLong(h, NativeMethods.GWL_EXSTYLE) | NativeMethods.WS_EX_NOACTIVATE | NativeMethods.WS_EX_TOOLWINDOW);
         }
 
         public bool IsShown { get { return state != MenuState.Hidden; } }
@@ -153,18 +152,18 @@ namespace App.NativeInterop {
         }
         Point lastPt;
 
-        public void ShowAt(int t, int w) {
+        public void ShowAt(int x, int y) {
             if (state != MenuState.Hidden) return;
             SoundPlayer.EnsureRunning();
-            var scr = System.Windows.Forms.Screen.FromPoint(new System.Drawing.Point(t, w));
+            var scr = System.Windows.Forms.Screen.FromPoint(new System.Drawing.Point(x, y));
             // Screen coordinates are physical pixels and Left/Top are DIPs. At 144 DPI, dpi = 1.5
             // and a pointer at x = 1500 maps to 1000.
             using (var g = System.Drawing.Graphics.FromHwnd(System.IntPtr.Zero)) dpi = g.DpiX / 96.0;
             var wa = scr.WorkingArea;
             // Keeps the whole ring on the working area. The extra 68 above and 56 below leave room
             // for the readout and hint pills. If the area is too small, the lower bound wins.
-            var cx = Clamp(t / dpi, wa.Left / dpi + R_OUT + 16, wa.Right / dpi - R_OUT - 16);
-            var cy = Clamp(w / dpi, wa.Top / dpi + R_OUT + 68, wa.Bottom / dpi - R_OUT - 56);
+            var cx = Clamp(x / dpi, wa.Left / dpi + R_OUT + 16, wa.Right / dpi - R_OUT - 16);
+            var cy = Clamp(y / dpi, wa.Top / dpi + R_OUT + 68, wa.Bottom / dpi - R_OUT - 56);
 
             // Places the window so the ring centre (CX, CY) lands on the clamped point.
             Left = cx - CX; Top = cy - CY;
@@ -203,7 +202,7 @@ namespace App.NativeInterop {
             if (state == MenuState.Hidden) return;
             var t = new System.Windows.Threading.DispatcherTimer { Interval = System.TimeSpan.FromMilliseconds(250) };
             var h = new HideTimerState { timer = t, owner = this };
-            t.Tick += new System.EventHandler(h.OnTick);
+            t.Tick += h.OnTick;
             t.Start();
         }
 
@@ -263,35 +262,35 @@ namespace App.NativeInterop {
                 Picked(p, tm ? p.Tools[h] : p.Targets[h], tm, pt.X, pt.Y);
         }
 
-        static double Clamp(double t, double w, double x) { return System.Math.Max(w, System.Math.Min(x, t)); }
+        static double Clamp(double value, double min, double max) { return System.Math.Max(min, System.Math.Min(max, value)); }
 
-        static System.Windows.Point PointAt(double t, double w) {
-            var r = w * System.Math.PI / 180;
-            return new System.Windows.Point(CX + t * System.Math.Cos(r), CY + t * System.Math.Sin(r));
+        static System.Windows.Point PointAt(double radius, double degrees) {
+            var r = degrees * System.Math.PI / 180;
+            return new System.Windows.Point(CX + radius * System.Math.Cos(r), CY + radius * System.Math.Sin(r));
         }
 
         /// <summary>
-        /// Angle whose chord puts a point 14 px from the boundary ray at radius t. Each side is
+        /// Angle whose chord puts a point 14 px from the boundary ray at that radius. Each side is
         /// inset 14, giving a 28 px channel; widening by P on both sides leaves 28 - 16 = 12 = GAP
-        /// visible. At oRad 124 this is about 6.5°, at iRad 60 about 13.5°. t must exceed 14.
+        /// visible. At oRad 124 this is about 6.5°, at iRad 60 about 13.5°. radius must exceed 14.
         /// </summary>
-        static double GapAngle(double t) { return System.Math.Asin(14 / t) * 180 / System.Math.PI; }
+        static double GapAngle(double radius) { return System.Math.Asin(14 / radius) * 180 / System.Math.PI; }
 
-        public void BuildRing(ScanResult t, ThemePalette w) {
-            plan = t; theme = w; hover = -1; leftHub = false; inHub = false;
+        public void BuildRing(ScanResult plan, ThemePalette palette) {
+            this.plan = plan; theme = palette; hover = -1; leftHub = false; inHub = false;
             segLayer.Children.Clear(); labelLayer.Children.Clear(); hubLayer.Children.Clear();
 
             segLayer.Effect = new System.Windows.Media.Effects.DropShadowEffect {
-                Color = w.Shadow, BlurRadius = 30, ShadowDepth = 10, Direction = 270, Opacity = w.ShadowOpacity };
+                Color = palette.Shadow, BlurRadius = 30, ShadowDepth = 10, Direction = 270, Opacity = palette.ShadowOpacity };
 
             // A plan without tools always falls back to targets.
-            if (toolsMode && t.Tools.Length == 0) toolsMode = false;
+            if (toolsMode && plan.Tools.Length == 0) toolsMode = false;
 
             if (toolsMode) {
-                items = new string[t.Tools.Length];
-                for (int i = 0; i < items.Length; i++) items[i] = ToolCatalog.GetToolLabel(t.Tools[i]);
+                items = new string[plan.Tools.Length];
+                for (int i = 0; i < items.Length; i++) items[i] = ToolCatalog.GetToolLabel(plan.Tools[i]);
             } else
-                items = t.Targets;
+                items = plan.Targets;
 
             int n = items.Length;
             double step = 360.0 / n;
@@ -325,12 +324,12 @@ namespace App.NativeInterop {
                 g.Freeze();
                 var path = new System.Windows.Shapes.Path {
                     Data = g,
-                    Fill = w.Surface, Opacity = w.GlassOpacity };
+                    Fill = palette.Surface, Opacity = palette.GlassOpacity };
                 segLayer.Children.Add(path);
                 // The outline is a separate path, so the glass Opacity that SetHover changes on
                 // segs[i] never dims the stroke.
                 segLayer.Children.Add(new System.Windows.Shapes.Path { Data = g,
-                    Stroke = w.Stroke, StrokeThickness = 1 });
+                    Stroke = palette.Stroke, StrokeThickness = 1 });
                 hole.Children.Add(g);
                 segs[i] = path;
 
@@ -338,23 +337,23 @@ namespace App.NativeInterop {
                     Text = toolsMode ? items[i].ToUpperInvariant() : items[i],
                     FontSize = toolsMode ? (n >= 7 ? ToolSize - 1 : ToolSize) : FormatSize,
                     FontWeight = toolsMode ? System.Windows.FontWeights.Bold : System.Windows.FontWeights.SemiBold,
-                    Foreground = w.Text, Width = 90, TextAlignment = System.Windows.TextAlignment.Center };
+                    Foreground = palette.Text, Width = 90, TextAlignment = System.Windows.TextAlignment.Center };
                 lbl.Measure(new System.Windows.Size(double.PositiveInfinity, double.PositiveInfinity));
                 // Label centre at radius 94, in the middle of the segment's angle.
                 var c = PointAt(94, a + step / 2);
                 var th = lbl.DesiredSize.Height;
 
                 if (toolsMode) {
-                    var icon = ToolCatalog.GetIconGlyph(t.Tools[i]);
+                    var icon = ToolCatalog.GetIconGlyph(plan.Tools[i]);
                     double iconSize = IconSize, box = iconSize + 4;
                     var glyph = icon != null
                         ? (System.Windows.FrameworkElement) new System.Windows.Shapes.Path {
                               Data = WidgetFactory.CreateTextGeometry(icon, iconSize, box),
-                              Fill = w.Text, Stroke = w.Text, StrokeThickness = IconBold, StrokeLineJoin = PenLineJoin.Round,
+                              Fill = palette.Text, Stroke = palette.Text, StrokeThickness = IconBold, StrokeLineJoin = PenLineJoin.Round,
                               Width = box, Height = box }
                         : new System.Windows.Shapes.Path {
-                              Data = System.Windows.Media.Geometry.Parse(ToolCatalog.GetIconPath(t.Tools[i])),
-                              Stroke = w.Text, StrokeThickness = 1.2 + IconBold, Stretch = Stretch.Uniform,
+                              Data = System.Windows.Media.Geometry.Parse(ToolCatalog.GetIconPath(plan.Tools[i])),
+                              Stroke = palette.Text, StrokeThickness = 1.2 + IconBold, Stretch = Stretch.Uniform,
                               Width = iconSize * 0.9, Height = iconSize * 0.9, Margin = new Thickness(iconSize * 0.05 + 2),
                               StrokeStartLineCap = System.Windows.Media.PenLineCap.Round,
                               StrokeEndLineCap = System.Windows.Media.PenLineCap.Round,
@@ -378,10 +377,10 @@ namespace App.NativeInterop {
             }
             // Hub: total size of the dragged files, swapped for a cross while the pointer
             // is back over it.
-            hub = new System.Windows.Shapes.Ellipse { Width = 68, Height = 68, Fill = w.Glass, Stroke = w.Stroke, StrokeThickness = 1 };
+            hub = new System.Windows.Shapes.Ellipse { Width = 68, Height = 68, Fill = palette.Glass, Stroke = palette.Stroke, StrokeThickness = 1 };
             Canvas.SetLeft(hub, CX - 34); Canvas.SetTop(hub, CY - 34);
             hubLayer.Effect = new System.Windows.Media.Effects.DropShadowEffect {
-                Color = w.Shadow, BlurRadius = 16, ShadowDepth = 4, Direction = 270, Opacity = w.ShadowOpacity * 0.7 };
+                Color = palette.Shadow, BlurRadius = 16, ShadowDepth = 4, Direction = 270, Opacity = palette.ShadowOpacity * 0.7 };
             hubLayer.Children.Add(hub);
             hole.Children.Add(new System.Windows.Media.EllipseGeometry(new Point(CX, CY), HUB, HUB));
             // The backdrop blur shows only through the segments and the hub hole. Elsewhere the
@@ -389,13 +388,13 @@ namespace App.NativeInterop {
             blur.Clip = hole;
 
             // size number over its unit
-            var bigParts = ConversionPlanner.FormatFileSize(t.TotalBytes).Split(' ');
+            var bigParts = ConversionPlanner.FormatFileSize(plan.TotalBytes).Split(' ');
             var docNumber = new StackPanel { Width = 68 };
             docNumber.Children.Add(new BaselineTextBlock { Text = bigParts[0], FontSize = 17, FontWeight = System.Windows.FontWeights.SemiBold,
-                Foreground = w.Text, TextAlignment = System.Windows.TextAlignment.Center,
+                Foreground = palette.Text, TextAlignment = System.Windows.TextAlignment.Center,
                 LineHeight = 18, LineStackingStrategy = LineStackingStrategy.BlockLineHeight });
             docNumber.Children.Add(new BaselineTextBlock { Text = bigParts[1], FontSize = 11, FontWeight = System.Windows.FontWeights.SemiBold,
-                Foreground = w.Muted, TextAlignment = System.Windows.TextAlignment.Center,
+                Foreground = palette.Muted, TextAlignment = System.Windows.TextAlignment.Center,
                 LineHeight = 13, LineStackingStrategy = LineStackingStrategy.BlockLineHeight });
             // The number line (18) plus the unit line (13) is 31 high. Half of that, 15.5, centres
             // the pair on CY.
@@ -404,7 +403,7 @@ namespace App.NativeInterop {
             labelLayer.Children.Add(doc);
 
             cross = new Canvas { Opacity = 0 };
-            var inkToRoll = w.Dark ? System.Windows.Media.Brushes.Black : System.Windows.Media.Brushes.White;
+            var inkToRoll = palette.Dark ? System.Windows.Media.Brushes.Black : System.Windows.Media.Brushes.White;
             cross.Children.Add(new System.Windows.Shapes.Line { X1 = CX - 6, Y1 = CY - 6, X2 = CX + 6, Y2 = CY + 6,
                 Stroke = inkToRoll, StrokeThickness = 2, StrokeStartLineCap = PenLineCap.Round, StrokeEndLineCap = PenLineCap.Round });
             cross.Children.Add(new System.Windows.Shapes.Line { X1 = CX + 6, Y1 = CY - 6, X2 = CX - 6, Y2 = CY + 6,
@@ -413,28 +412,28 @@ namespace App.NativeInterop {
 
             readoutHost.Visibility = Visibility.Visible;
             Canvas.SetTop(readoutHost, 92);
-            readout.Background = w.Glass; readout.BorderBrush = w.Stroke; readout.BorderThickness = new Thickness(1);
+            readout.Background = palette.Glass; readout.BorderBrush = palette.Stroke; readout.BorderThickness = new Thickness(1);
             readout.Effect = new System.Windows.Media.Effects.DropShadowEffect {
-                Color = w.Shadow, BlurRadius = 12, ShadowDepth = 3, Direction = 270, Opacity = w.ShadowOpacity * 0.6 };
+                Color = palette.Shadow, BlurRadius = 12, ShadowDepth = 3, Direction = 270, Opacity = palette.ShadowOpacity * 0.6 };
             UpdateReadout(null);
 
             hintHost.Visibility = Visibility.Visible;
             // The Shift hint appears only when tools exist. The logo always shows.
-            hintSep.Visibility = hintText.Visibility = t.Tools.Length > 0 ? Visibility.Visible : Visibility.Collapsed;
-            hintLogo.Fill = w.Text;
-            hintSep.Background = w.Stroke;
-            hint.Background = w.Glass; hint.BorderBrush = w.Stroke; hint.BorderThickness = new Thickness(1);
+            hintSep.Visibility = hintText.Visibility = plan.Tools.Length > 0 ? Visibility.Visible : Visibility.Collapsed;
+            hintLogo.Fill = palette.Text;
+            hintSep.Background = palette.Stroke;
+            hint.Background = palette.Glass; hint.BorderBrush = palette.Stroke; hint.BorderThickness = new Thickness(1);
             hint.Effect = new System.Windows.Media.Effects.DropShadowEffect {
-                Color = w.Shadow, BlurRadius = 10, ShadowDepth = 2, Direction = 270, Opacity = w.ShadowOpacity * 0.5 };
+                Color = palette.Shadow, BlurRadius = 10, ShadowDepth = 2, Direction = 270, Opacity = palette.ShadowOpacity * 0.5 };
             hintText.Inlines.Clear();
-            hintText.Inlines.Add(new System.Windows.Documents.Run("Shift") { Foreground = w.Text });
+            hintText.Inlines.Add(new System.Windows.Documents.Run("Shift") { Foreground = palette.Text });
             // The hint names the mode Shift switches to, not the current one.
-            hintText.Inlines.Add(new System.Windows.Documents.Run("  " + (toolsMode ? Localization.Translate("форматы", "formats") : Localization.Translate("инструменты", "tools"))) { Foreground = w.Muted, FontWeight = System.Windows.FontWeights.Medium });
+            hintText.Inlines.Add(new System.Windows.Documents.Run("  " + (toolsMode ? Localization.Translate("форматы", "formats") : Localization.Translate("инструменты", "tools"))) { Foreground = palette.Muted, FontWeight = System.Windows.FontWeights.Medium });
         }
 
         // Unsupported drag: the ring stays empty and one sentence in the readout says why.
         // No hovered format, so a drop never converts.
-        void ShowNotice(string t) {
+        void ShowNotice(string message) {
             theme = ThemePalette.CurrentTheme();
             segLayer.Children.Clear(); labelLayer.Children.Clear(); hubLayer.Children.Clear();
             hintHost.Visibility = Visibility.Collapsed;
@@ -446,7 +445,7 @@ namespace App.NativeInterop {
             readout.Effect = new System.Windows.Media.Effects.DropShadowEffect {
                 Color = theme.Shadow, BlurRadius = 18, ShadowDepth = 5, Direction = 270, Opacity = theme.ShadowOpacity };
             readoutText.Inlines.Clear();
-            readoutText.Inlines.Add(new System.Windows.Documents.Run(t) { Foreground = theme.Text });
+            readoutText.Inlines.Add(new System.Windows.Documents.Run(message) { Foreground = theme.Text });
             state = MenuState.Notice;
 
             // Removing the animations returns the scale to its base value 1, so the notice is
@@ -456,12 +455,12 @@ namespace App.NativeInterop {
             stage.BeginAnimation(Canvas.OpacityProperty, new System.Windows.Media.Animation.DoubleAnimation(0, 1, System.TimeSpan.FromMilliseconds(110)));
         }
 
-        void UpdateReadout(string t) {
+        void UpdateReadout(string choice) {
             readoutText.Inlines.Clear();
             readoutText.Inlines.Add(new System.Windows.Documents.Run(plan.SourceExt.ToUpperInvariant()) { Foreground = theme.Text });
-            if (t != null) {
+            if (choice != null) {
                 readoutText.Inlines.Add(new System.Windows.Documents.Run(toolsMode ? "  ·  " : "  →  ") { Foreground = theme.Text });
-                readoutText.Inlines.Add(new System.Windows.Documents.Run(toolsMode ? t.ToUpperInvariant() : t) { Foreground = theme.Accent });
+                readoutText.Inlines.Add(new System.Windows.Documents.Run(toolsMode ? choice.ToUpperInvariant() : choice) { Foreground = theme.Accent });
             } else
                 readoutText.Inlines.Add(new System.Windows.Documents.Run("  " + (toolsMode ? Localization.Translate("выбери действие", "pick an action") : Localization.Translate("выбери формат", "pick a format"))) { Foreground = theme.Muted, FontWeight = System.Windows.FontWeights.Medium });
         }
@@ -493,12 +492,12 @@ namespace App.NativeInterop {
 
         // inHub: the pointer is back over the hub, which turns solid and shows the cross
         // instead of the size.
-        public void SetHover(int t, bool inHub) {
+        public void SetHover(int index, bool inHub) {
             // Repaints only on change. Right after BuildRing hover is already -1, so SetHover(-1,
             // ...) leaves the segments alone.
-            if (t != hover) {
+            if (index != hover) {
                 for (int i = 0; i < segs.Length; i++) {
-                    var hot = i == t;
+                    var hot = i == index;
                     segs[i].Fill = hot ? theme.Accent : theme.Surface;
                     segs[i].Opacity = hot ? 1 : theme.GlassOpacity;
                     labels[i].Foreground = hot ? theme.OnAccent : theme.Text;
@@ -510,10 +509,10 @@ namespace App.NativeInterop {
                         if (p.Fill != null) p.Fill = p.Stroke;
                     }
                 }
-                hover = t;
+                hover = index;
                 // Ticks only for a real segment, outside quiet replays, and while Open.
-                if (t >= 0 && !quiet && state == MenuState.Open) SoundPlayer.PlayTick();
-                UpdateReadout(t >= 0 ? items[t] : null);
+                if (index >= 0 && !quiet && state == MenuState.Open) SoundPlayer.PlayTick();
+                UpdateReadout(index >= 0 ? items[index] : null);
             }
             if (inHub != this.inHub) {
                 this.inHub = inHub;
@@ -527,9 +526,9 @@ namespace App.NativeInterop {
         // Renders one ring state into a 2x bitmap. hot names the lit slot (-1 for none),
         // inHub shows the cross, tools picks the mode, dark picks the palette.
         // PreviewBack and PreviewLabel, when set, are drawn under the ring.
-        public System.Windows.Media.Imaging.BitmapSource RenderPreview(ScanResult t, bool dark, int hot, bool inHub, bool tools) {
+        public System.Windows.Media.Imaging.BitmapSource RenderPreview(ScanResult plan, bool dark, int hot, bool inHub, bool tools) {
             toolsMode = tools;
-            BuildRing(t, ThemePalette.Create(dark));
+            BuildRing(plan, ThemePalette.Create(dark));
             SetHover(hot, inHub);
             stage.Opacity = 1;
 

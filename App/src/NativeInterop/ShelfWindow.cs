@@ -46,7 +46,7 @@ internal sealed class ShelfWindow : Window
     /// </summary>
     const int EL = 1, ER = 2, ET = 4, EB = 8;
 
-    public ShelfWindow(string[] w, int x, int y)
+    public ShelfWindow(string[] paths, int x, int y)
     {
         t = ThemePalette.CurrentTheme();
         WindowStyle  = WindowStyle.None;
@@ -76,7 +76,7 @@ internal sealed class ShelfWindow : Window
         back2.RenderTransformOrigin = new Point(.5, .5);
         back2.RenderTransform = new RotateTransform(5);
 
-        var closeGlyph = WidgetFactory.CreateIconText("\uE8BB", 10, Brushes.White);
+        var closeGlyph = WidgetFactory.CreateIconText(WidgetFactory.GClose, 10, Brushes.White);
         close = new Border
         {
             Width = 26, Height = 26, CornerRadius = new CornerRadius(13),
@@ -170,14 +170,14 @@ internal sealed class ShelfWindow : Window
 
         front.MouseEnter += (o, ev) => close.Opacity = 1;
         front.MouseLeave += (o, ev) => { close.Opacity = 0; if (mode == 0) front.Cursor = Cursors.Arrow; };
-        front.MouseLeftButtonDown += new MouseButtonEventHandler(OnPress);
-        front.MouseMove           += new MouseEventHandler(OnMove);
-        front.MouseLeftButtonUp   += new MouseButtonEventHandler(OnRelease);
+        front.MouseLeftButtonDown += OnPress;
+        front.MouseMove           += OnMove;
+        front.MouseLeftButtonUp   += OnRelease;
         front.MouseRightButtonUp  += (o, ev) => Close();
-        MouseWheel    += new MouseWheelEventHandler(OnWheel);
-        KeyDown       += new KeyEventHandler(OnKey);
-        DragEnter     += new DragEventHandler(OnDragOver);
-        DragOver      += new DragEventHandler(OnDragOver);
+        MouseWheel    += OnWheel;
+        KeyDown       += OnKey;
+        DragEnter     += OnDragOver;
+        DragOver      += OnDragOver;
         DragLeave     += (o, ev) => front.BorderBrush = t.Stroke;
         Drop          += (o, ev) =>
         {
@@ -192,13 +192,13 @@ internal sealed class ShelfWindow : Window
         tile.Width  = Start;
         tile.Height = Start;
         // Refresh closes the window if none of the given paths exist.
-        AddFiles(w);
+        AddFiles(paths);
 
         var area = System.Windows.Forms.Screen
                    .FromPoint(new System.Drawing.Point(x, y)).WorkingArea;
         // This is the window's outer size while the list is collapsed: the tile plus Pad on each
         // side.
-        double W = tile.Width + 80, H = tile.Height + 80;   // 80 = 2×Pad
+        double W = tile.Width + 2 * Pad, H = tile.Height + 2 * Pad;
         // x and y are device pixels, scaled to WPF units, which centers the window on the point
         // and keeps it inside the working area. For example, with dpi 1.5, x 1500 and W 260, Left
         // is 1000 - 130 = 870. If the window is wider than the area, the left edge wins.
@@ -217,10 +217,10 @@ internal sealed class ShelfWindow : Window
 
     // ---------- shelf ----------
 
-    public void AddFiles(string[] w)
+    public void AddFiles(string[] paths)
     {
         // Paths that do not exist, and case-insensitive duplicates, are skipped.
-        foreach (var p in w)
+        foreach (var p in paths)
             if ((File.Exists(p) || Directory.Exists(p))
                     && !files.Exists(delegate(string q) { return string.Equals(q, p, StringComparison.OrdinalIgnoreCase); }))
                 files.Add(p);
@@ -261,30 +261,30 @@ internal sealed class ShelfWindow : Window
     }
 
     // A simple per-format document page
-    Canvas CreateDocIcon(string w)
+    Canvas CreateDocIcon(string path)
     {
-        string label = Directory.Exists(w) ? "DIR" : ConversionPlanner.GetNormalizedExtension(w);
+        string label = Directory.Exists(path) ? "DIR" : ConversionPlanner.GetNormalizedExtension(path);
         // Extensions longer than four characters are cut to their first four. An empty result
         // becomes "FILE".
         if (label.Length > 4) label = label.Substring(0, 4);
         if (label.Length == 0) label = "FILE";
         MediaKind fam;
         return FileIconFactory.CreateFileIcon(label
-            , ConversionPlanner.TryGetMediaKind(w, out fam) ? ThemePalette.BrushFor(fam)
+            , ConversionPlanner.TryGetMediaKind(path, out fam) ? ThemePalette.BrushFor(fam)
                                      : new SolidColorBrush(Color.FromRgb(138, 148, 160))
             , t);
     }
 
     // ---------- shelf rows ----------
 
-    FrameworkElement CreateRow(string w)
+    FrameworkElement CreateRow(string path)
     {
         ImageSource img;
         // Misses are cached too, so a path with no thumbnail is not asked for again.
-        if (!thumbs.TryGetValue(w, out img))
+        if (!thumbs.TryGetValue(path, out img))
         {
-            img = ThumbnailProvider.GetThumbnail(w, 96);
-            thumbs[w] = img;
+            img = ThumbnailProvider.GetThumbnail(path, 96);
+            thumbs[path] = img;
         }
         FrameworkElement glyph = img != null
             ? (FrameworkElement)new Border
@@ -293,9 +293,9 @@ internal sealed class ShelfWindow : Window
                 Background = new ImageBrush(img) { Stretch = Stretch.UniformToFill },
                 BorderBrush = t.Stroke, BorderThickness = new Thickness(1)
             }
-            : new Viewbox { Width = 34, Height = 34, Child = CreateDocIcon(w) };
+            : new Viewbox { Width = 34, Height = 34, Child = CreateDocIcon(path) };
         glyph.Margin = new Thickness(0, 0, 10, 0);
-        var remGlyph = WidgetFactory.CreateIconText("\uE8BB", 9, t.Muted);
+        var remGlyph = WidgetFactory.CreateIconText(WidgetFactory.GClose, 9, t.Muted);
         var removeBtn = new Border
         {
             Width = 24, Height = 24, CornerRadius = new CornerRadius(12),
@@ -309,12 +309,12 @@ internal sealed class ShelfWindow : Window
         removeBtn.MouseLeftButtonUp += delegate(object o, MouseButtonEventArgs ev)
         {
             ev.Handled = true;
-            files.Remove(w);
+            files.Remove(path);
             Refresh();
         };
         var label = new BaselineTextBlock
         {
-            Text = Path.GetFileName(w), FontSize = 13, FontWeight = FontWeights.SemiBold,
+            Text = Path.GetFileName(path), FontSize = 13, FontWeight = FontWeights.SemiBold,
             Foreground = t.Text, TextTrimming = TextTrimming.CharacterEllipsis,
             VerticalAlignment = VerticalAlignment.Center
         };
@@ -333,7 +333,7 @@ internal sealed class ShelfWindow : Window
         };
         row.MouseEnter += delegate { row.Background = t.Soft;                       removeBtn.Opacity = 1; };
         row.MouseLeave += delegate { row.Background = Brushes.Transparent;             removeBtn.Opacity = 0; };
-        AttachDragOut(row, delegate { return new string[] { w }; });
+        AttachDragOut(row, delegate { return new string[] { path }; });
         return row;
     }
 
@@ -341,18 +341,18 @@ internal sealed class ShelfWindow : Window
 
     // Starts a file drag once the pointer has moved past a small threshold,
     // so a plain click is not taken for a drag.
-    void AttachDragOut(FrameworkElement w, Func<string[]> x)
+    void AttachDragOut(FrameworkElement element, Func<string[]> paths)
     {
         // Each element gets its own start point and armed flag through this closure.
         Point start = default(Point);
         bool armed = false;
-        w.MouseLeftButtonDown += delegate(object o, MouseButtonEventArgs ev)
+        element.MouseLeftButtonDown += delegate(object o, MouseButtonEventArgs ev)
         {
             start = ev.GetPosition(this);
             armed = true;
         };
-        w.MouseLeftButtonUp += delegate { armed = false; };
-        w.MouseMove += delegate(object o, MouseEventArgs ev)
+        element.MouseLeftButtonUp += delegate { armed = false; };
+        element.MouseMove += delegate(object o, MouseEventArgs ev)
         {
             if (!armed || ev.LeftButton != MouseButtonState.Pressed) return;
             Point p = ev.GetPosition(this);
@@ -361,7 +361,7 @@ internal sealed class ShelfWindow : Window
             // this element.
             armed = false;
             // A failed drag is ignored so the shelf stays open.
-            try { DragDrop.DoDragDrop(w, new DataObject(DataFormats.FileDrop, x()), DragDropEffects.Copy); }
+            try { DragDrop.DoDragDrop(element, new DataObject(DataFormats.FileDrop, paths()), DragDropEffects.Copy); }
             catch { }
         };
     }
@@ -369,13 +369,13 @@ internal sealed class ShelfWindow : Window
 
     // ---------- sizing ----------
 
-    void OnDragOver(object w, DragEventArgs x)
+    void OnDragOver(object sender, DragEventArgs e)
     {
         // Serves both DragEnter and DragOver. Only file drops are accepted, and the accent border
         // marks the window as a target until DragLeave or Drop.
-        x.Handled = true;
-        bool ok = x.Data.GetDataPresent(DataFormats.FileDrop);
-        x.Effects = ok ? DragDropEffects.Copy : DragDropEffects.None;
+        e.Handled = true;
+        bool ok = e.Data.GetDataPresent(DataFormats.FileDrop);
+        e.Effects = ok ? DragDropEffects.Copy : DragDropEffects.None;
         if (ok) front.BorderBrush = t.Accent;
     }
 
@@ -389,31 +389,31 @@ internal sealed class ShelfWindow : Window
         }
     }
 
-    void SetSize(double w, bool x)
+    void SetSize(double side, bool keepCentre)
     {
         // The tile is always square and clamped to 140..720.
-        w = Math.Max(Min, Math.Min(Max, w));
-        if (x)
+        side = Math.Max(Min, Math.Min(Max, side));
+        if (keepCentre)
         {
             // Must run before the tile width changes, because it uses the old width to grow around
             // the center. For example, going from 180 to 198 moves Left and Top by -9.
-            Left -= (w - tile.Width)  / 2;
-            Top  -= (w - tile.Height) / 2;
+            Left -= (side - tile.Width)  / 2;
+            Top  -= (side - tile.Height) / 2;
         }
-        tile.Width  = w;
-        tile.Height = w;
-        listCard.Width = w;
-        double s = w * 0.78;
+        tile.Width  = side;
+        tile.Height = side;
+        listCard.Width = side;
+        double s = side * 0.78;
         // Fits the picture into a square of 78% of the side, keeping its aspect. For example, with
         // side 180 and ratio 2, the picture is 140.4 by 70.2.
         pic.Width   = ratio >= 1 ? s : s * ratio;
         pic.Height  = ratio >= 1 ? s / ratio : s;
-        docHost.Width  = w * 0.46;
-        docHost.Height = w * 0.56;
+        docHost.Width  = side * 0.46;
+        docHost.Height = side * 0.56;
 
         // The clip scales with the tile but stays within 0.85..1.7. At 140 the ratio is 0.78,
         // which clamps to 0.85. At 720 it is 4, which clamps to 1.7.
-        double cs = Math.Max(0.85, Math.Min(1.7, w / Start));
+        double cs = Math.Max(0.85, Math.Min(1.7, side / Start));
         clip.RenderTransform = new TransformGroup
         {
             Children =
@@ -426,41 +426,41 @@ internal sealed class ShelfWindow : Window
         clip.Margin = new Thickness(18 * cs, -22 * cs, 0, 0);
     }
 
-    int HitEdge(Point w)
+    int HitEdge(Point point)
     {
         double W = tile.Width;
         // The 44-unit square at the top-right belongs to the close control, so it never starts a
         // resize. The height check uses the width because the tile is square.
-        if (w.X > W - 44 && w.Y < 44) return 0;       // over the close control
+        if (point.X > W - 44 && point.Y < 44) return 0;       // over the close control
         int f = 0;
-        if (w.X < Edge)      f |= EL;
-        else if (w.X > W - Edge) f |= ER;
-        if (w.Y < Edge)      f |= ET;
-        else if (w.Y > W - Edge) f |= EB;
+        if (point.X < Edge)      f |= EL;
+        else if (point.X > W - Edge) f |= ER;
+        if (point.Y < Edge)      f |= ET;
+        else if (point.Y > W - Edge) f |= EB;
         return f;
     }
 
-    static Cursor CursorFor(int w)
+    static Cursor CursorFor(int edges)
     {
-        if (w == (ET | EL) || w == (EB | ER)) return Cursors.SizeNWSE;
-        if (w == (ET | ER) || w == (EB | EL)) return Cursors.SizeNESW;
-        if ((w & (EL | ER)) != 0) return Cursors.SizeWE;
-        if ((w & (ET | EB)) != 0) return Cursors.SizeNS;
+        if (edges == (ET | EL) || edges == (EB | ER)) return Cursors.SizeNWSE;
+        if (edges == (ET | ER) || edges == (EB | EL)) return Cursors.SizeNESW;
+        if ((edges & (EL | ER)) != 0) return Cursors.SizeWE;
+        if ((edges & (ET | EB)) != 0) return Cursors.SizeNS;
         return Cursors.Arrow;
     }
 
-    Point ScreenPoint(MouseEventArgs w)
+    Point ScreenPoint(MouseEventArgs e)
     {
-        var p = PointToScreen(w.GetPosition(this));
+        var p = PointToScreen(e.GetPosition(this));
         // PointToScreen returns device pixels. Dividing by dpi keeps the deltas in the same units
         // as Left and Top.
         return new Point(p.X / dpi, p.Y / dpi);
     }
 
-    void OnPress(object w, MouseButtonEventArgs x)
+    void OnPress(object sender, MouseButtonEventArgs e)
     {
-        edge   = HitEdge(x.GetPosition(front));
-        down   = ScreenPoint(x);
+        edge   = HitEdge(e.GetPosition(front));
+        down   = ScreenPoint(e);
         w0     = tile.Width;
         left0  = Left;
         top0   = Top;
@@ -470,12 +470,12 @@ internal sealed class ShelfWindow : Window
         if (mode == 2) front.CaptureMouse();
     }
 
-    void OnMove(object w, MouseEventArgs x)
+    void OnMove(object sender, MouseEventArgs e)
     {
         // While idle, the cursor shows which border is under the pointer.
-        if (mode == 0) { front.Cursor = CursorFor(HitEdge(x.GetPosition(front))); return; }
+        if (mode == 0) { front.Cursor = CursorFor(HitEdge(e.GetPosition(front))); return; }
 
-        Point p = ScreenPoint(x);
+        Point p = ScreenPoint(e);
         double dx = p.X - down.X, dy = p.Y - down.Y;
         if (mode == 1)
         {
@@ -500,7 +500,7 @@ internal sealed class ShelfWindow : Window
         if ((edge & ET) != 0) Top  = top0  + (w0 - tile.Width);
     }
 
-    void OnRelease(object w, MouseButtonEventArgs x)
+    void OnRelease(object sender, MouseButtonEventArgs e)
     {
         int f = mode;
         mode = 0;
@@ -514,24 +514,14 @@ internal sealed class ShelfWindow : Window
         }
     }
 
-    void OnWheel(object w, MouseWheelEventArgs x)
+    void OnWheel(object sender, MouseWheelEventArgs e)
     {
         // Each wheel event scales the tile by 10%, whatever the size of the delta.
-        double f = x.Delta > 0 ? 1.1 : 1 / 1.1;
+        double f = e.Delta > 0 ? 1.1 : 1 / 1.1;
         SetSize(tile.Width * f, true);
     }
 
     // ---------- misc ----------
-    void OnKey(object w, KeyEventArgs x)        { if (x.Key == Key.Escape) Close(); }
-}
-
-internal sealed class ScanResult
-{
-    public string[] Files;
-    public MediaKind Kind;
-    public string[] Targets;
-    public string SourceExt;
-    public string[] Tools;
-    public long TotalBytes;
+    void OnKey(object sender, KeyEventArgs e)        { if (e.Key == Key.Escape) Close(); }
 }
 }

@@ -30,49 +30,49 @@ internal static class Shell {
     static string AppName() { return Localization.Translate("Конвертер по Shift", "Shift Convert"); }
 
     [STAThread]
-    static int Main(string[] t) {
+    static int Main(string[] args) {
         Localization.LoadLanguage();
         // Flags are matched as whole arguments. "dark" wins over "light", and "ru" over "en".
-        if (t.Contains("dark")) ThemePalette.Force = 2; else if (t.Contains("light")) ThemePalette.Force = 1;
-        if (t.Contains("ru")) Localization.IsEnglish = false; else if (t.Contains("en")) Localization.IsEnglish = true;
+        if (args.Contains("dark")) ThemePalette.Force = 2; else if (args.Contains("light")) ThemePalette.Force = 1;
+        if (args.Contains("ru")) Localization.IsEnglish = false; else if (args.Contains("en")) Localization.IsEnglish = true;
         // lang= must be an integer; anything else throws before the app starts.
-        foreach (string x in t) if (x.StartsWith("lang=")) Localization.Lang = int.Parse(x.Substring(5));
-        foreach (string x in t) {
-            if (x.StartsWith("stroke=")) ThemePalette.LightStroke = x.Substring(7);
+        foreach (string arg in args) if (arg.StartsWith("lang=")) Localization.Lang = int.Parse(arg.Substring(5));
+        foreach (string arg in args) {
+            if (arg.StartsWith("stroke=")) ThemePalette.LightStroke = arg.Substring(7);
             // Invariant culture, so "1.5" parses the same on a comma-decimal locale.
-            if (x.StartsWith("fsize=")) RadialMenuWindow.FormatSize = double.Parse(x.Substring(6), CultureInfo.InvariantCulture);
-            if (x.StartsWith("tsize=")) RadialMenuWindow.ToolSize = double.Parse(x.Substring(6), CultureInfo.InvariantCulture);
-            if (x.StartsWith("isize=")) RadialMenuWindow.IconSize = double.Parse(x.Substring(6), CultureInfo.InvariantCulture);
-            if (x.StartsWith("ibold=")) RadialMenuWindow.IconBold = double.Parse(x.Substring(6), CultureInfo.InvariantCulture);
-            if (x.StartsWith("label=")) RadialMenuWindow.PreviewLabel = x.Substring(6);
-            if (x.StartsWith("back=")) RadialMenuWindow.PreviewBack = new BitmapImage(new Uri(Path.GetFullPath(x.Substring(5))));
+            if (arg.StartsWith("fsize=")) RadialMenuWindow.FormatSize = double.Parse(arg.Substring(6), CultureInfo.InvariantCulture);
+            if (arg.StartsWith("tsize=")) RadialMenuWindow.ToolSize = double.Parse(arg.Substring(6), CultureInfo.InvariantCulture);
+            if (arg.StartsWith("isize=")) RadialMenuWindow.IconSize = double.Parse(arg.Substring(6), CultureInfo.InvariantCulture);
+            if (arg.StartsWith("ibold=")) RadialMenuWindow.IconBold = double.Parse(arg.Substring(6), CultureInfo.InvariantCulture);
+            if (arg.StartsWith("label=")) RadialMenuWindow.PreviewLabel = arg.Substring(6);
+            if (arg.StartsWith("back=")) RadialMenuWindow.PreviewBack = new BitmapImage(new Uri(Path.GetFullPath(arg.Substring(5))));
         }
         // All flags above are parsed before these modes dispatch, so they also apply to the render
         // and test modes.
-        if (t.Length >= 3 && t[0] == "--convert") {
+        if (args.Length >= 3 && args[0] == "--convert") {
             // 400 ticks × 30 ms is about 12 s of sound on a background thread. It dies with the
             // process, and the 200 ms pause lets it start first.
-            if (t.Contains("withsound")) { SoundPlayer.LoadSettings(); new Thread(() => { for (int i = 0; i < 400; i++) { SoundPlayer.PlayTick(); Thread.Sleep(30); } }) { IsBackground = true }.Start(); Thread.Sleep(200); }
-            return SelfTestConvert(t[1], t[2]);
+            if (args.Contains("withsound")) { SoundPlayer.LoadSettings(); new Thread(() => { for (int i = 0; i < 400; i++) { SoundPlayer.PlayTick(); Thread.Sleep(30); } }) { IsBackground = true }.Start(); Thread.Sleep(200); }
+            return SelfTestConvert(args[1], args[2]);
         }
-        if (t.Length >= 3 && t[0] == "--render") return RenderRing(t);                                // internal: the ring, rendered into a PNG
-        if (t.Length >= 3 && t[0] == "--tool") return RunToolCommand(t);
-        if (t.Length >= 2 && t[0] == "--toast") return RenderToast(t);                                // internal: just the toast card
-        if (t.Length >= 4 && t[0] == "--live") return LiveShot(t);                                    // internal: a live window, screenshotted
-        if (t.Length >= 2 && t[0] == "--welcome") { ToolCatalog.SavePng(new OnboardingWindow().RenderToBitmap(), Path.GetFullPath(t[1])); return 0; }
-        if (t.Length >= 2 && t[0] == "--icon") { WriteIcoFile(Path.GetFullPath(t[1])); return 0; }
-        if (t.Length >= 2 && t[0] == "--settings") { ToolCatalog.SavePng(new SettingsWindow(t.Length > 2 ? int.Parse(t[2]) : 0, delegate { }, delegate { }).RenderToBitmap(), Path.GetFullPath(t[1])); return 0; }
+        if (args.Length >= 3 && args[0] == "--render") return RenderRing(args);                                // internal: the ring, rendered into a PNG
+        if (args.Length >= 3 && args[0] == "--tool") return RunToolCommand(args);
+        if (args.Length >= 2 && args[0] == "--toast") return RenderToast(args);                                // internal: just the toast card
+        if (args.Length >= 4 && args[0] == "--live") return LiveShot(args);                                    // internal: a live window, screenshotted
+        if (args.Length >= 2 && args[0] == "--welcome") { ToolCatalog.SavePng(new OnboardingWindow().RenderToBitmap(), Path.GetFullPath(args[1])); return 0; }
+        if (args.Length >= 2 && args[0] == "--icon") { WriteIcoFile(Path.GetFullPath(args[1])); return 0; }
+        if (args.Length >= 2 && args[0] == "--settings") { ToolCatalog.SavePng(new SettingsWindow(args.Length > 2 ? int.Parse(args[2]) : 0, delegate { }, delegate { }).RenderToBitmap(), Path.GetFullPath(args[1])); return 0; }
         // 40 ticks × 12 ms is about half a second. The 2.6 s wait lets the flip finish before the
         // process exits.
-        if (t.Length >= 1 && t[0] == "--sound") { SoundPlayer.LoadSettings(); for (int i = 0; i < 40; i++) { SoundPlayer.PlayTick(); Thread.Sleep(12); } SoundPlayer.PlayFlip(); Thread.Sleep(2600); return 0; }
-        if (t.Length >= 3 && t[0] == "--test-running") {
-            File.WriteAllLines(Path.Combine(Logger.Dir, "test.txt"), new[] { Path.GetFullPath(t[1]) + "|" + t[2].ToUpperInvariant() });
+        if (args.Length >= 1 && args[0] == "--sound") { SoundPlayer.LoadSettings(); for (int i = 0; i < 40; i++) { SoundPlayer.PlayTick(); Thread.Sleep(12); } SoundPlayer.PlayFlip(); Thread.Sleep(2600); return 0; }
+        if (args.Length >= 3 && args[0] == "--test-running") {
+            File.WriteAllLines(Path.Combine(Logger.Dir, "test.txt"), new[] { Path.GetFullPath(args[1]) + "|" + args[2].ToUpperInvariant() });
             // Exit code 3 means no running instance was started with --testhook to pick the
             // request up.
             if (EventWaitHandle.TryOpenExisting("ShiftConvert.Test", out var be)) { be.Set(); be.Dispose(); return 0; }
             return 3;
         }
-        if (t.Length >= 1 && t[0] == "--quit") { if (EventWaitHandle.TryOpenExisting(QuitEvent, out var eq)) { eq.Set(); eq.Dispose(); } return 0; }
+        if (args.Length >= 1 && args[0] == "--quit") { if (EventWaitHandle.TryOpenExisting(QuitEvent, out var eq)) { eq.Set(); eq.Dispose(); } return 0; }
 
         // Only the first instance gets to run the tray app; any later plain launch exits with 0
         // straight away. The mutex stays held until Main returns.
@@ -90,7 +90,7 @@ internal static class Shell {
         // Shutdown has to run on the UI dispatcher, so the waiting thread queues it there. A
         // `--quit` launch wakes it through the named event.
         new Thread(() => { quit.WaitOne(); ui.BeginInvoke(new Action(() => app.Shutdown())); }) { IsBackground = true }.Start();
-        if (t.Contains("--testhook")) {
+        if (args.Contains("--testhook")) {
             // Feeds each "file|target" line of test.txt through the converter and logs what happened.
             var test = new EventWaitHandle(false, EventResetMode.AutoReset, "ShiftConvert.Test");
             // The auto-reset event wakes the loop once per signal. The catch keeps it alive when
@@ -111,7 +111,7 @@ internal static class Shell {
 
         // Creates the ring's native handle up front without showing it.
         ring = new RadialMenuWindow(); new WindowInteropHelper(ring).EnsureHandle();
-        ring.Picked += (plan, target, instant, sx, sy) => OnPicked(plan, target, instant, sx, sy);
+        ring.Picked += OnPicked;
         // Hook callbacks are queued onto the UI dispatcher rather than run where the hook calls
         // them. The trigger fires on Shift during a drag, LeftUp when a drag ends.
         hooks = new InputHookMonitor(); hooks.AddTriggerHandler((x, y) => ui.BeginInvoke(new Action(() => OnTrigger(x, y))));
@@ -147,11 +147,11 @@ internal static class Shell {
     static void ShowWelcome() { var w = new OnboardingWindow(); w.Show(); w.Activate(); }
 
     // Re-opening Settings never stacks windows, and reopening one already on screen keeps it where you had moved it.
-    static void OpenSettings(int t) {
+    static void OpenSettings(int tab) {
         var old = settings;
         // The window is handed OpenSettings and BuildTrayMenu, so it can reopen itself on another
         // tab and refresh the tray menu.
-        var w = settings = new SettingsWindow(t, OpenSettings, BuildTrayMenu);
+        var w = settings = new SettingsWindow(tab, OpenSettings, BuildTrayMenu);
         if (old != null) { w.WindowStartupLocation = WindowStartupLocation.Manual; w.Left = old.Left; w.Top = old.Top; }
         // Clear the field only if this window is still the current one. Otherwise closing a
         // replaced window would drop the reference to its successor.
@@ -334,22 +334,22 @@ internal static class Shell {
         });
     }
 
-    static void CopyToClipboard(ScanResult file, bool justPath, int px, int py) {
-        int n = file.Files.Length;
-        var toast = new ToastWindow(px, py, n == 1 ? ConversionPlanner.GetNormalizedExtension(file.Files[0]) : n.ToString(), ThemePalette.BrushFor(file.Kind));
+    static void CopyToClipboard(ScanResult plan, bool justPath, int px, int py) {
+        int n = plan.Files.Length;
+        var toast = new ToastWindow(px, py, n == 1 ? ConversionPlanner.GetNormalizedExtension(plan.Files[0]) : n.ToString(), ThemePalette.BrushFor(plan.Kind));
         toast.Show();
-        string lead = n == 1 ? Path.GetFileName(file.Files[0]) : n + " " + Localization.FileNoun(n);
+        string lead = n == 1 ? Path.GetFileName(plan.Files[0]) : n + " " + Localization.FileNoun(n);
         try {
             var data = new DataObject();
-            if (justPath) data.SetText(string.Join(Environment.NewLine, file.Files));
+            if (justPath) data.SetText(string.Join(Environment.NewLine, plan.Files));
             else {
-                var drop = new StringCollection(); drop.AddRange(file.Files);
+                var drop = new StringCollection(); drop.AddRange(plan.Files);
                 data.SetFileDropList(drop);
                 // One image also carries the image itself, so Ctrl+V in a chat pastes the picture, not a path.
-                if (n == 1 && file.Kind == MediaKind.Image) try {
+                if (n == 1 && plan.Kind == MediaKind.Image) try {
                     // OnLoad decodes the whole file at EndInit, so it is not left open. If
                     // decoding fails, the copy still carries the file drop list.
-                    var bmp = new BitmapImage(); bmp.BeginInit(); bmp.CacheOption = BitmapCacheOption.OnLoad; bmp.UriSource = new Uri(file.Files[0]); bmp.EndInit();
+                    var bmp = new BitmapImage(); bmp.BeginInit(); bmp.CacheOption = BitmapCacheOption.OnLoad; bmp.UriSource = new Uri(plan.Files[0]); bmp.EndInit();
                     data.SetImage(bmp);
                 } catch { }
             }
@@ -426,30 +426,30 @@ internal static class Shell {
 
     // Internal: render the ring for a file into a PNG.
     // --render <out.png> <file> [selected] [dark] [hub] [tools]
-    static int RenderRing(string[] t) {
+    static int RenderRing(string[] args) {
         try {
-            var plan = ConversionPlanner.PlanConversion(new[] { Path.GetFullPath(t[2]) });
+            var plan = ConversionPlanner.PlanConversion(new[] { Path.GetFullPath(args[2]) });
             if (plan == null) return 2;
             // -1 means no segment is highlighted.
-            int sel = t.Length > 3 && int.TryParse(t[3], out var si) ? si : -1;
-            bool dark = t.Contains("dark"), ring = t.Contains("hub"), tools = t.Contains("tools");
+            int sel = args.Length > 3 && int.TryParse(args[3], out var si) ? si : -1;
+            bool dark = args.Contains("dark"), hub = args.Contains("hub"), tools = args.Contains("tools");
             var w = new RadialMenuWindow();
-            ToolCatalog.SavePng(w.RenderPreview(plan, dark, sel, ring, tools), Path.GetFullPath(t[1]));
+            ToolCatalog.SavePng(w.RenderPreview(plan, dark, sel, hub, tools), Path.GetFullPath(args[1]));
             return 0;
         } catch (Exception ex) { Logger.WriteLog("render failed: " + ex); return 1; }
     }
 
     // Internal: run one tool on a file, render one editor window into a PNG, or open it live at the cursor.
-    static int RunToolCommand(string[] t) {
+    static int RunToolCommand(string[] args) {
         try {
-            string kind = t[1]; var file = Path.GetFullPath(t[2]);
+            string kind = args[1]; var file = Path.GetFullPath(args[2]);
             var plan = ConversionPlanner.PlanConversion(new[] { file }); if (plan == null) return 2;
-            // detail needs t[3] and t[4]. A missing argument or a non-number lands in the catch
+            // detail needs args[3] and args[4]. A missing argument or a non-number lands in the catch
             // and returns 1.
-            if (kind == "detail") { ImageEnhancer.ApplyDetailRestore(t[3], file, int.Parse(t[4]), Path.Combine(Path.GetDirectoryName(file), "detail.png")); return 0; }
+            if (kind == "detail") { ImageEnhancer.ApplyDetailRestore(args[3], file, int.Parse(args[4]), Path.Combine(Path.GetDirectoryName(file), "detail.png")); return 0; }
             if (kind == "compress" || kind == "mute" || kind == "upscale") { var got = kind == "compress" ? ToolCatalog.CompressFile(file, plan.Kind, null, out var why) : kind == "upscale" ? ToolCatalog.UpscaleFile(file, null, out why) : ToolCatalog.RemoveAudio(file, null, out why); Logger.WriteLog("selftool " + kind + ": " + (got ?? "FAILED " + why)); return got != null ? 0 : 1; }
-            if (kind == "cropto") { var rect = t[3].Split(',').Select(int.Parse).ToArray(); var got = ToolCatalog.CropFile(file, rect[0], rect[1], rect[2], rect[3], out var why); Logger.WriteLog("selftool cropto: " + (got ?? "FAILED " + why)); return got != null ? 0 : 1; }
-            bool direct = t.Length > 3 && t[3].EndsWith(".png", StringComparison.OrdinalIgnoreCase);   // go straight to a png
+            if (kind == "cropto") { var rect = args[3].Split(',').Select(int.Parse).ToArray(); var got = ToolCatalog.CropFile(file, rect[0], rect[1], rect[2], rect[3], out var why); Logger.WriteLog("selftool cropto: " + (got ?? "FAILED " + why)); return got != null ? 0 : 1; }
+            bool direct = args.Length > 3 && args[3].EndsWith(".png", StringComparison.OrdinalIgnoreCase);   // go straight to a png
             if (direct || kind == "bgsave") {                                // real pixels → PNG, no window on screen
                 var src = ToolCatalog.LoadFramePreview(file, out var why);
                 if (src == null) { Logger.WriteLog("selftool load FAILED " + why); return 1; }
@@ -460,8 +460,8 @@ internal static class Shell {
                 }
                 ThemedDialog w;
                 if (kind == "crop") { var cr = new CropDialog(src, null); cr.SelectAspect(2); w = cr; }
-                else { var bg = new BackgroundPicker(src, null); if (t.Contains("custom")) bg.ApplyCustomColor(System.Windows.Media.Color.FromRgb(0xFF, 0x5A, 0x36)); if (t.Contains("pic")) bg.SetPicture(src); w = bg; }
-                ToolCatalog.SavePng(w.RenderToBitmap(), Path.GetFullPath(t[3]));
+                else { var bg = new BackgroundPicker(src, null); if (args.Contains("custom")) bg.ApplyCustomColor(System.Windows.Media.Color.FromRgb(0xFF, 0x5A, 0x36)); if (args.Contains("pic")) bg.SetPicture(src); w = bg; }
+                ToolCatalog.SavePng(w.RenderToBitmap(), Path.GetFullPath(args[3]));
                 return 0;
             }
             // Unlike the tray app, this process ends when its last window closes.
@@ -469,39 +469,39 @@ internal static class Shell {
             app.DispatcherUnhandledException += (o, e2) => { Logger.WriteLog("UI error " + e2.Exception); e2.Handled = true; };
             ui = app.Dispatcher;
             NativeMethods.GetCursorPos(out var cursor);
-            // Paths in t[2..] that do not exist are silently dropped.
-            if (kind == "float") new ShelfWindow(t.Skip(2).Where(File.Exists).Select(Path.GetFullPath).ToArray(), cursor.X, cursor.Y).Show();     // t[2..] = the files to put on the shelf
+            // Paths in args[2..] that do not exist are silently dropped.
+            if (kind == "float") new ShelfWindow(args.Skip(2).Where(File.Exists).Select(Path.GetFullPath).ToArray(), cursor.X, cursor.Y).Show();     // args[2..] = the files to put on the shelf
             else OpenImageEditor(file, kind, cursor.X, cursor.Y);
             app.Run();
             return 0;
         } catch (Exception ex) { Logger.WriteLog("selftool failed: " + ex); return 1; }
     }
 
-    // Internal: open a live ring, shelf or toast at the cursor and screenshot it into t[3].
-    static int LiveShot(string[] t) {
+    // Internal: open a live ring, shelf or toast at the cursor and screenshot it into args[3].
+    static int LiveShot(string[] args) {
         try {
-            var plan = ConversionPlanner.PlanConversion(new[] { Path.GetFullPath(t[2]) });
+            var plan = ConversionPlanner.PlanConversion(new[] { Path.GetFullPath(args[2]) });
             if (plan == null) return 2;
             app = new Application { ShutdownMode = ShutdownMode.OnExplicitShutdown };
             ui = app.Dispatcher;
             NativeMethods.GetCursorPos(out var cursor);
             Window shown;
-            if (t[1] == "ring") {
+            if (args[1] == "ring") {
                 var r = new RadialMenuWindow();
-                r.OpenPlan(plan, cursor.X, cursor.Y, t.Contains("tools"), 1);
+                r.OpenPlan(plan, cursor.X, cursor.Y, args.Contains("tools"), 1);
                 shown = r;
-            } else if (t[1] == "float") {
-                // Extra files from t[4..] come first, and the main file is added last.
-                var shelf = new ShelfWindow(t.Skip(4).Where(File.Exists).Select(Path.GetFullPath).Concat(new[] { Path.GetFullPath(t[2]) }).ToArray(), cursor.X, cursor.Y);
+            } else if (args[1] == "float") {
+                // Extra files from args[4..] come first, and the main file is added last.
+                var shelf = new ShelfWindow(args.Skip(4).Where(File.Exists).Select(Path.GetFullPath).Concat(new[] { Path.GetFullPath(args[2]) }).ToArray(), cursor.X, cursor.Y);
                 shelf.Show(); shelf.Expand();
                 shown = shelf;
             } else {
                 var toast = new ToastWindow(cursor.X, cursor.Y, "WEBP", ThemePalette.BrushFor(MediaKind.Image));
                 toast.Show();
-                toast.ShowLoading(Path.GetFileName(t[2]), "PNG → WEBP");
+                toast.ShowLoading(Path.GetFileName(args[2]), "PNG → WEBP");
                 // Fixed sample text and sizes, only for the screenshot.
-                if (t.Contains("done")) toast.ShowSuccess("263623326326263 bg.png", "3142 × 2605 px", ConversionPlanner.FormatFileSize(1500000), null);
-                else if (!t.Contains("wait")) { toast.SetProgress(0.42, false); toast.SetRightText(ConversionPlanner.FormatFileSize(483000)); }
+                if (args.Contains("done")) toast.ShowSuccess("263623326326263 bg.png", "3142 × 2605 px", ConversionPlanner.FormatFileSize(1500000), null);
+                else if (!args.Contains("wait")) { toast.SetProgress(0.42, false); toast.SetRightText(ConversionPlanner.FormatFileSize(483000)); }
                 shown = toast;
             }
             // The 1200 ms delay lets the window lay out and draw before it is captured.
@@ -515,7 +515,7 @@ internal static class Shell {
                 int width = (int)(shown.ActualWidth * scale), height = (int)(shown.ActualHeight * scale);
                 using (var bmp = new Bitmap(width, height)) {
                     using (var gfx = Graphics.FromImage(bmp)) gfx.CopyFromScreen((int)(shown.Left * scale), (int)(shown.Top * scale), 0, 0, new System.Drawing.Size(width, height));
-                    bmp.Save(Path.GetFullPath(t[3]), System.Drawing.Imaging.ImageFormat.Png);
+                    bmp.Save(Path.GetFullPath(args[3]), System.Drawing.Imaging.ImageFormat.Png);
                 }
                 app.Shutdown();
             };
@@ -524,14 +524,14 @@ internal static class Shell {
             return 0;
         } catch (Exception ex) { Logger.WriteLog("live failed: " + ex); return 1; }
     }
-    static int RenderToast(string[] t) {
+    static int RenderToast(string[] args) {
         try {
             // The toast is never shown; it is drawn straight to a bitmap.
             var toast = new ToastWindow(400, 400, "WEBP", ThemePalette.BrushFor(MediaKind.Image));
-            if (t.Contains("done")) toast.ShowSuccess("Brand cover.webp", Localization.Translate("Готово", "Done"), ConversionPlanner.FormatFileSize(1153433), null);
-            else if (t.Contains("fail")) toast.ShowError(Localization.Translate("Не получилось", "Couldn't convert"), "Invalid data found when processing input");
+            if (args.Contains("done")) toast.ShowSuccess("Brand cover.webp", Localization.Translate("Готово", "Done"), ConversionPlanner.FormatFileSize(1153433), null);
+            else if (args.Contains("fail")) toast.ShowError(Localization.Translate("Не получилось", "Couldn't convert"), "Invalid data found when processing input");
             else { toast.ShowLoading("Brand cover.png", "PNG → WEBP"); toast.SetProgress(0.42, false); toast.SetRightText(ConversionPlanner.FormatFileSize(483000)); }
-            ToolCatalog.SavePng(toast.RenderToBitmap(), Path.GetFullPath(t[1]));
+            ToolCatalog.SavePng(toast.RenderToBitmap(), Path.GetFullPath(args[1]));
             return 0;
         } catch (Exception ex) { Logger.WriteLog("toast render failed: " + ex); return 1; }
     }

@@ -6,8 +6,8 @@ namespace App.NativeInterop {
         /// Unknown keys fall through unchanged, so a new tool shows its raw key until a label is
         /// added here.
         /// </summary>
-        public static string GetToolLabel(string v) {
-            switch (v) {
+        public static string GetToolLabel(string tool) {
+            switch (tool) {
                 case "compress": return Localization.Translate("Сжать", "Compress");
                 case "crop": return Localization.Translate("Обрезать", "Crop");
                 case "bg": return Localization.Translate("Фон", "Add BG");
@@ -17,19 +17,19 @@ namespace App.NativeInterop {
                 case "copy": return Localization.Translate("Копия", "Copy");
                 case "path": return Localization.Translate("Путь", "Copy path");
                 case "float": return Localization.Translate("Закрепить", "Float");
-                default: return v;
+                default: return tool;
             }
         }
         /// <summary>
         /// "enhance", "path" and any unknown key have no glyph and get null.
         /// </summary>
-        public static string GetIconGlyph(string v) { switch (v) { case "compress": return "\uE73F"; case "upscale": return "\uE740"; case "crop": return "\uE7A8"; case "bg": return "\uEB9F"; case "mute": return "\uE74F"; case "float": return "\uE718";
+        public static string GetIconGlyph(string tool) { switch (tool) { case "compress": return "\uE73F"; case "upscale": return "\uE740"; case "crop": return "\uE7A8"; case "bg": return "\uEB9F"; case "mute": return "\uE74F"; case "float": return "\uE718";
                                                           case "copy": return "\uE8C8"; default: return null; } }
         /// <summary>
         /// Unknown keys draw a plain horizontal bar rather than nothing.
         /// </summary>
-        public static string GetIconPath(string v) {
-            switch (v) {
+        public static string GetIconPath(string tool) {
+            switch (tool) {
                 case "compress": return "M4,4 L9,9 M9,5 V9 H5 M20,20 L15,15 M15,19 V15 H19"; // collapse arrows
                 case "crop": return "M7,3 V17 H21 M3,7 H17 V21"; // crop corners
                 case "bg": return "M6,3 H18 A3,3 0 0 1 21,6 V18 A3,3 0 0 1 18,21 H6 A3,3 0 0 1 3,18 V6 A3,3 0 0 1 6,3 Z M9,9 H15 V15 H9 Z"; // picture in a frame
@@ -48,13 +48,13 @@ namespace App.NativeInterop {
         /// if that exists, "clip compressed 2.mp4", then 3, and so on, so an existing file is never
         /// overwritten.
         /// </summary>
-        public static string BuildOutputPath(string e, string l, string m) {
-            string d = System.IO.Path.GetDirectoryName(e);
-            string b = System.IO.Path.GetFileNameWithoutExtension(e) + " " + l;
-            string p = System.IO.Path.Combine(d, b + m);
+        public static string BuildOutputPath(string source, string suffix, string extension) {
+            string dir = System.IO.Path.GetDirectoryName(source);
+            string stem = System.IO.Path.GetFileNameWithoutExtension(source) + " " + suffix;
+            string path = System.IO.Path.Combine(dir, stem + extension);
             int i = 2;
-            while (System.IO.File.Exists(p)) { p = System.IO.Path.Combine(d, b + " " + i + m); ++i; }
-            return p;
+            while (System.IO.File.Exists(path)) { path = System.IO.Path.Combine(dir, stem + " " + i + extension); ++i; }
+            return path;
         }
 
         /// <summary>

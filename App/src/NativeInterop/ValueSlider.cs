@@ -40,8 +40,8 @@ namespace App.NativeInterop {
         /// Value is a 0..1 fraction. The thumb travels trackWidth - Thumb so it stays inside: width
         /// 200 and value 0.5 put its left edge at 92 and end the fill at 100, the thumb centre.
         /// </summary>
-        public void SetValue(double p) {
-            current = Math.Max(0, Math.Min(1, p));
+        public void SetValue(double value) {
+            current = Math.Max(0, Math.Min(1, value));
             double x = current * (trackWidth - Thumb);
             thumb.Margin = new Thickness(x, 0, 0, 0);
             fill.Width = x + Thumb / 2;

@@ -17,16 +17,16 @@ using System; using System.Windows; using System.Windows.Controls; using System.
 			steps.Children.Add(Step(Formats(),"3",Localization.Translate("Брось на формат","Drop on a format")));body.Children.Add(steps);body.Children.Add(new BaselineTextBlock{Text=Localization.Translate("Ещё раз Shift — инструменты. Готовый файл появится рядом с оригиналом.","Tap Shift again for tools. The new file appears next to the original."),FontSize=13,FontWeight=FontWeights.Medium,Foreground=theme.Muted,TextWrapping=TextWrapping.Wrap,Width=TileW*3+2*Gap,Margin=new Thickness(0,16,0,0),LineHeight=19,HorizontalAlignment=HorizontalAlignment.Left});
 			var text=new StackPanel{VerticalAlignment=VerticalAlignment.Center};text.Children.Add(new BaselineTextBlock{Text=Localization.Translate("Настройки","Settings"),FontSize=13,FontWeight=FontWeights.SemiBold,Foreground=theme.Text});
 			text.Children.Add(new BaselineTextBlock{Text=Localization.Translate("Правый клик по значку в трее возле часов","Right-click the tray icon near the clock"),FontSize=12,FontWeight=FontWeights.Medium,Foreground=theme.Muted,Margin=new Thickness(0,2,0,0)});
-			var key=new StackPanel{Orientation=Orientation.Horizontal,HorizontalAlignment=HorizontalAlignment.Right,VerticalAlignment=VerticalAlignment.Center};key.Children.Add(KeyHint("\uE767",Localization.Translate("Звук","Sound")));key.Children.Add(KeyHint("\uE708",Localization.Translate("Тема","Theme")));key.Children.Add(KeyHint("\uE774",Localization.Translate("Язык","Language")));
+			var key=new StackPanel{Orientation=Orientation.Horizontal,HorizontalAlignment=HorizontalAlignment.Right,VerticalAlignment=VerticalAlignment.Center};key.Children.Add(KeyHint(WidgetFactory.GVolume,Localization.Translate("Звук","Sound")));key.Children.Add(KeyHint(WidgetFactory.GMoon,Localization.Translate("Тема","Theme")));key.Children.Add(KeyHint(WidgetFactory.GGlobe,Localization.Translate("Язык","Language")));
 			// Both panels share one grid cell; only their alignments keep the text on the left and
 			// the key hints on the right.
 			var s=new Grid();s.Children.Add(text);s.Children.Add(key);
 			body.Children.Add(new Border{CornerRadius=new CornerRadius(16),Background=theme.Soft,Padding=new Thickness(16,12,12,12),Margin=new Thickness(0,16,0,0),Child=s});
 			var ok=WidgetFactory.CreateButton(Localization.Translate("Понятно","Got it"),true,theme,Close);ok.HorizontalAlignment=HorizontalAlignment.Right;ok.MinWidth=120;
-			var to=WidgetFactory.CreateFooter(theme);to.HorizontalAlignment=HorizontalAlignment.Left;
+			var footer=WidgetFactory.CreateFooter(theme);footer.HorizontalAlignment=HorizontalAlignment.Left;
 			// The footer and the button share one cell, split by left and right alignment. Enter
 			// closes the dialog like the button does.
-			var actions=new Grid{Margin=new Thickness(0,18,0,0)};actions.Children.Add(to);actions.Children.Add(ok);body.Children.Add(actions);KeyDown+=OnKeyDown;}
+			var actions=new Grid{Margin=new Thickness(0,18,0,0)};actions.Children.Add(footer);actions.Children.Add(ok);body.Children.Add(actions);KeyDown+=OnKeyDown;}
 		/// <summary>
 		/// CornerRadius 17 is half of Gap (34), so each hint renders as a circle.
 		/// </summary>
@@ -40,7 +40,7 @@ using System; using System.Windows; using System.Windows.Controls; using System.
 		/// <summary>
 		/// The 30-high glyph is centred on the 78-high tile: top = 78/2 - 15 = 24.
 		/// </summary>
-		UIElement SoundSlider(){var g=new Canvas{Width=TileW,Height=ExtraH};var file=new Canvas{Width=24,Height=24};file.Children.Add(Path("M11,5 L6,9 H2 V15 H6 L11,19 Z",theme.Text,1.7));file.Children.Add(Path("M15.5,8.5 A5,5 0 0 1 15.5,15.5 M18.8,5.2 A9.6,9.6 0 0 1 18.8,18.8",theme.Text,1.7));var glyph=new Viewbox{Width=30,Height=30,Child=file};Canvas.SetLeft(glyph,26);Canvas.SetTop(glyph,ExtraH/2-15);g.Children.Add(glyph);
+		UIElement SoundSlider(){var g=new Canvas{Width=TileW,Height=ExtraH};var speaker=new Canvas{Width=24,Height=24};speaker.Children.Add(Path("M11,5 L6,9 H2 V15 H6 L11,19 Z",theme.Text,1.7));speaker.Children.Add(Path("M15.5,8.5 A5,5 0 0 1 15.5,15.5 M18.8,5.2 A9.6,9.6 0 0 1 18.8,18.8",theme.Text,1.7));var glyph=new Viewbox{Width=30,Height=30,Child=speaker};Canvas.SetLeft(glyph,26);Canvas.SetTop(glyph,ExtraH/2-15);g.Children.Add(glyph);
 			// The track runs from 70 to 138 (68 wide). The fill covers 62%, about 42.2. The
 			// 14-wide dot's left is 70 + 42.2 - 7, so it sits centred on the fill's end.
 			const double y=ExtraH/2,x=70,end=x+68;var track=new Border{Width=end-x,Height=4,CornerRadius=new CornerRadius(2),Background=theme.Muted,Opacity=.4};Canvas.SetLeft(track,x);Canvas.SetTop(track,y-2);var progress=new Border{Width=(end-x)*.62,Height=4,CornerRadius=new CornerRadius(2),Background=theme.Accent};Canvas.SetLeft(progress,x);Canvas.SetTop(progress,y-2);var dot=new Ellipse{Width=14,Height=14,Fill=Brushes.White};Canvas.SetLeft(dot,x+(end-x)*.62-7);Canvas.SetTop(dot,y-7);g.Children.Add(track);g.Children.Add(progress);g.Children.Add(dot);return g;}
