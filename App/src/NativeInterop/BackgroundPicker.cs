@@ -36,7 +36,7 @@ namespace App.NativeInterop
             WindowStartupLocation=WindowStartupLocation.CenterScreen;
             FontFamily=ThemePalette.Font;
 
-            var closeText=WidgetFactory.CreateIconText("\uE8BB",10,theme.Text);
+            var closeText=WidgetFactory.CreateIconText(WidgetFactory.GClose,10,theme.Text);
             var close=new Border{Width=30,Height=30,CornerRadius=new CornerRadius(15),Background=theme.Soft,Child=closeText,Cursor=Cursors.Hand,HorizontalAlignment=HorizontalAlignment.Right};
             // Handling the press stops it from bubbling to the header's DragMove. The close
             // happens on release.
@@ -332,7 +332,7 @@ public BackgroundPicker(BitmapSource bmp,Action<BitmapSource> save):base(Localiz
         row.Children.Add(rings[Pic]);
 
         customDot=new Ellipse{Width=36,Height=36,Margin=new Thickness(2),Stroke=theme.Stroke,StrokeThickness=0.8,Fill=new SolidColorBrush(theme.DividerOpaque)};
-        customPlus=WidgetFactory.CreateIconText("\uE710",14,theme.Accent);
+        customPlus=WidgetFactory.CreateIconText(WidgetFactory.GAdd,14,theme.Accent);
         var pick=new Border{Child=new Grid{Children={customDot,customPlus}}};
         pick.MouseLeftButtonDown+=(s,e)=>
         {

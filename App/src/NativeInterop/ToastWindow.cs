@@ -109,7 +109,7 @@ namespace App.NativeInterop {
             root.Children.Add(plate);
             root.Children.Add(card);
             Content = root;
-            card.MouseLeftButtonUp += delegate { open(); };
+            card.MouseLeftButtonUp += delegate { OpenResult(); };
 
             // DPI of the screen device context; 144 dpi gives 1.5.
             System.Drawing.Graphics probe = System.Drawing.Graphics.FromHwnd(IntPtr.Zero);
@@ -152,7 +152,7 @@ namespace App.NativeInterop {
             // The native handle exists from this point on, so extended window styles can only be
             // set here.
             IntPtr h = new System.Windows.Interop.WindowInteropHelper(this).Handle;
-            NativeMethods.SetWindowLong(h, -20, NativeMethods.GetWindowLong(h, -20) | 0x08000000 | 0x00000080);
+            NativeMethods.SetWindowLong(h, NativeMethods.GWL_EXSTYLE, NativeMethods.GetWindowLong(h, NativeMethods.GWL_EXSTYLE) | NativeMethods.WS_EX_NOACTIVATE | NativeMethods.WS_EX_TOOLWINDOW);
         }
 
         public void ShowLoading(string title, string detail) {
@@ -185,7 +185,7 @@ namespace App.NativeInterop {
             this.detail.Text = detail;
             right.Text = submeta;
             fill.Background = theme.Green;
-            ShowBadge(theme.Green, "\uE73E");
+            ShowBadge(theme.Green, WidgetFactory.GCheck);
             SetProgress(1, true);
             FadeOutAfter(3400);
         }
@@ -199,7 +199,7 @@ namespace App.NativeInterop {
             shimmerDelay.Stop();
             SetShimmer(false);
             fill.Background = theme.Red;
-            ShowBadge(theme.Red, "\uE8BB");
+            ShowBadge(theme.Red, WidgetFactory.GClose);
             SetProgress(1, false);
             FadeOutAfter(7000); // a failure line wants more reading time than "Сжато"
         }
@@ -259,7 +259,7 @@ namespace App.NativeInterop {
             return bitmap;
         }
 
-        void open() {
+        void OpenResult() {
             if (resultPath != null) {
                 // /select opens the folder with the file highlighted; the quotes cover spaces in
                 // the path. Launch failures are ignored, and the card closes either way.

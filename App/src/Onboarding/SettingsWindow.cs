@@ -346,7 +346,7 @@ namespace App.Onboarding
 
         private UIElement ThemeIcon(int index)
         {
-            var icon = WidgetFactory.CreateIconText(index == 1 ? "\uE706" : index == 0 ? "\uE708" : "\uE793", 26, theme.Text);
+            var icon = WidgetFactory.CreateIconText(index == 1 ? WidgetFactory.GSun : index == 0 ? WidgetFactory.GMoon : WidgetFactory.GContrast, 26, theme.Text);
             return new Border { Height = 52, Child = icon, Margin = new Thickness(0, 4, 0, 0) };
         }
 
@@ -358,7 +358,7 @@ namespace App.Onboarding
         /// <summary>Drop-down list with a rounded, shadowed popup.</summary>
         private FrameworkElement BuildDropdown(string[] items, int selected, Action<int> pick)
         {
-            var arrow = WidgetFactory.CreateIconText("\uE70D", 12, theme.Muted);
+            var arrow = WidgetFactory.CreateIconText(WidgetFactory.GChevronDown, 12, theme.Muted);
             arrow.HorizontalAlignment = HorizontalAlignment.Right;
             var header = new Grid();
             // `selected` must be a valid index into items.
@@ -378,7 +378,7 @@ namespace App.Onboarding
                 // the dialog, which rebuilds the list.
                 if (i == selected)
                 {
-                    var check = WidgetFactory.CreateIconText("\uE73E", 13, theme.Accent);
+                    var check = WidgetFactory.CreateIconText(WidgetFactory.GCheck, 13, theme.Accent);
                     check.HorizontalAlignment = HorizontalAlignment.Right;
                     row.Children.Add(check);
                 }
