@@ -313,7 +313,7 @@ namespace ShiftConvertSetup
             /// <summary>
             /// Frozen brushes are immutable and cheaper to render.
             /// </summary>
-            static Brush B(string hex)
+            static Brush FrozenBrush(string hex)
             {
                 var b = (Brush)new BrushConverter().ConvertFromString(hex);
                 b.Freeze();
@@ -322,13 +322,13 @@ namespace ShiftConvertSetup
 
             public SetupWindow()
             {
-                surface = B("#1A1D21");
-                text = B("#FFFFFF");
-                muted = B("#969EA6");
-                accent = B("#0B84FE");
-                soft = B("#14FFFFFF");
-                stroke = B("#24FFFFFF");
-                green = B("#2FD573");
+                surface = FrozenBrush("#1A1D21");
+                text = FrozenBrush("#FFFFFF");
+                muted = FrozenBrush("#969EA6");
+                accent = FrozenBrush("#0B84FE");
+                soft = FrozenBrush("#14FFFFFF");
+                stroke = FrozenBrush("#24FFFFFF");
+                green = FrozenBrush("#2FD573");
 
                 Title = "Shift Convert Setup";
                 WindowStyle = WindowStyle.None;
@@ -528,7 +528,7 @@ namespace ShiftConvertSetup
                         if (error != null)
                         {
                             note.Text = "Couldn't install: " + error.Message;
-                            note.Foreground = B("#FF5A5A");
+                            note.Foreground = FrozenBrush("#FF5A5A");
                             // busy and done are both false again, so the next click retries the
                             // install.
                             buttonText.Text = "Try again";
