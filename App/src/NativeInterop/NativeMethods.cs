@@ -218,13 +218,13 @@ namespace App.NativeInterop
             string content = "q " + ws + " 0 0 " + hs + " 0 0 cm /Im0 Do Q";
 
             // the PDF structure is ASCII text
-            var latin = System.Text.Encoding.ASCII;
+            var ascii = System.Text.Encoding.ASCII;
             var offsets = new System.Collections.Generic.List<long>();
             using (var fs = System.IO.File.Create(pdfPath))
             {
                 // ASCII is one byte per char, so fs.Position gives byte offsets and content.Length
                 // equals its byte length.
-                Action<string> W = (string s) => { byte[] b = latin.GetBytes(s); fs.Write(b, 0, b.Length); };
+                Action<string> W = (string s) => { byte[] b = ascii.GetBytes(s); fs.Write(b, 0, b.Length); };
                 W("%PDF-1.4\n");
                 // offsets[i] belongs to object i+1, so objects must be written in number order.
                 offsets.Add(fs.Position); W("1 0 obj\n<< /Type /Catalog /Pages 2 0 R >>\nendobj\n");

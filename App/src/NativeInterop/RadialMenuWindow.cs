@@ -403,11 +403,11 @@ namespace App.NativeInterop {
             labelLayer.Children.Add(doc);
 
             cross = new Canvas { Opacity = 0 };
-            var inkToRoll = palette.Dark ? System.Windows.Media.Brushes.Black : System.Windows.Media.Brushes.White;
+            var crossInk = palette.Dark ? System.Windows.Media.Brushes.Black : System.Windows.Media.Brushes.White;
             cross.Children.Add(new System.Windows.Shapes.Line { X1 = CX - 6, Y1 = CY - 6, X2 = CX + 6, Y2 = CY + 6,
-                Stroke = inkToRoll, StrokeThickness = 2, StrokeStartLineCap = PenLineCap.Round, StrokeEndLineCap = PenLineCap.Round });
+                Stroke = crossInk, StrokeThickness = 2, StrokeStartLineCap = PenLineCap.Round, StrokeEndLineCap = PenLineCap.Round });
             cross.Children.Add(new System.Windows.Shapes.Line { X1 = CX + 6, Y1 = CY - 6, X2 = CX - 6, Y2 = CY + 6,
-                Stroke = inkToRoll, StrokeThickness = 2, StrokeStartLineCap = PenLineCap.Round, StrokeEndLineCap = PenLineCap.Round });
+                Stroke = crossInk, StrokeThickness = 2, StrokeStartLineCap = PenLineCap.Round, StrokeEndLineCap = PenLineCap.Round });
             labelLayer.Children.Add(cross);
 
             readoutHost.Visibility = Visibility.Visible;
